@@ -1,0 +1,71 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+
+namespace ActiveDs 
+{
+    /// <summary>
+    /// Inherits IADs, so its own members come after the inherited IADs slots in the vtable; the
+    /// GUID and dispatch ids must match the COM type library.
+    /// </summary>
+    [GuidAttribute("3E37E320-17E2-11CF-ABC4-02608C9E7553")]
+    [TypeIdentifier]
+    [ComImportAttribute()]
+    public interface IADsUser : IADs
+    {
+        [DispId(0x0031)]  // IADsUser::PasswordExpirationDate dispid
+        DateTime PasswordExpirationDate { [MethodImpl(MethodImplOptions.InternalCall)][DispId(0x0031)] get; [MethodImpl(MethodImplOptions.InternalCall)][DispId(0x0031)][param: In] set; }
+    }
+
+    /// <summary>
+    /// Dual interface: the declaration order defines the vtable slots, so members must not be
+    /// reordered, removed or inserted. The dispatch ids serve late-bound calls.
+    /// </summary>
+    [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
+    [GuidAttribute("FD8256D0-FD15-11CE-ABC4-02608C9E7553")]
+    [TypeLibTypeAttribute(TypeLibTypeFlags.FNonExtensible |
+           TypeLibTypeFlags.FDual | TypeLibTypeFlags.FOleAutomation)]
+    [ComImportAttribute()]
+    public interface IADs
+    {
+        [DispId(0x00010000)] // Name dispid
+        string Name { [DispId(0x00010000)][return: MarshalAs(UnmanagedType.BStr)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] get; [DispId(0x00010000)][param: In][param: MarshalAs(UnmanagedType.BStr)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] set; }
+
+        [DispId(0x00010001)] // Class dispid
+        string Class { [DispId(0x00010001)][return: MarshalAs(UnmanagedType.BStr)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] get; }
+
+        [DispId(0x00010002)] // GUID dispid
+        string GUID { [DispId(0x00010002)][return: MarshalAs(UnmanagedType.BStr)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] get; }
+
+        [DispId(0x00010003)] // ADsPath dispid
+        string ADsPath { [DispId(0x00010003)][return: MarshalAs(UnmanagedType.BStr)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] get; }
+
+        /// <summary>
+        /// The name is marshalled as a BSTR and the value as a VARIANT.
+        /// </summary>
+        [DispId(0x00010006)] // PutEx dispid
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        [TypeLibFunc((short)(TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDispatchable))]
+        void PutEx(int ControlCode, [MarshalAs(UnmanagedType.BStr)] string Name, object value); //ControlCode = 1 - set control code,=3 - append, = 4 - remove
+
+        /// <summary>
+        /// The property list is passed as a VARIANT.
+        /// </summary>
+        [DispId(0x00010007)] // GetInfoEx dispid
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        [TypeLibFunc((short)(TypeLibTypeFlags.FNonExtensible |
+           TypeLibTypeFlags.FDispatchable))]
+        void GetInfoEx([In][MarshalAs(UnmanagedType.Struct)] object vProperties, [In] int lnReserved);
+
+        /// <summary>
+        /// The result comes back as a VARIANT converted to object, so callers must cast it to the
+        /// type they expect.
+        /// </summary>
+        [DispId(0x00010008)] // GetEx dispid
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        [TypeLibFunc((short)(TypeLibTypeFlags.FNonExtensible |
+           TypeLibTypeFlags.FDispatchable))]
+        [return: MarshalAs(UnmanagedType.Struct)]
+        object GetEx([In][MarshalAs(UnmanagedType.BStr)] string PropertyName);
+    }
+}

@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
+using System.Security.Policy;
+
+namespace MibeRen.ADUserMgmt.Service
+{
+    public class NestedGroupsInfo
+    {
+        /// <summary>
+        /// Starts as an empty list, so callers can add or iterate without a null check.
+        /// </summary>
+        public List<NestGroup> NestedGroups { get; set; } = new List<NestGroup>();
+    }
+
+    public class NestGroup
+    {
+        public string GroupName { get; set; }
+        public string GroupIdentifier { get; set; }
+    }
+}
