@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using System.DirectoryServices;
 using NLog;
 using System.Threading;
-using MibeRen.ADUserMgmt.Service.Database;
-using MibeRen.ADUserMgmt.Service.LdapAttributes;
 using System.DirectoryServices.AccountManagement;
 using System.Collections.Concurrent;
 using System.Security.Principal;
@@ -17,6 +15,7 @@ using Microsoft.Win32;
 using System.Text;
 using System.Security.AccessControl;
 using System.Reflection;
+using MibeRen.AD.Agent.Config;
 using static MibeRen.ADUserMgmt.Service.Enums;
 
 namespace MibeRen.ADUserMgmt.Service

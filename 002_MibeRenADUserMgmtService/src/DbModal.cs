@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace MibeRen.ADUserMgmt.Service
 {
@@ -72,6 +74,31 @@ namespace MibeRen.ADUserMgmt.Service
         /// </summary>
         public SignalRMessageHandler.ADGroup ADGroup { get; }
         public List<SignalRMessageHandler.ADUserInfo> ADAzureUsers { get; }
+    }
+    public class WorkStationModel
+    {
+        public SignalRMessageHandler.ADGroup ADGroups { get; set; }
+        public List<SignalRMessageHandler.ADComputerInfo> aDComputerInfos { get; set; } = new List<SignalRMessageHandler.ADComputerInfo>();
+    }
+    /// <summary>
+    /// The body that SendApiResponse posts: the handler's answer with the request's UniqueId.
+    /// </summary>
+    [Serializable]
+    public readonly struct ApiResponseModel
+    {
+        public string Message { get; }
+        public string UniqueId { get; }
+        public string Version { get; }
+        public int SyncStatus { get; }
+
+        [JsonConstructor]
+        public ApiResponseModel(string message, string uniqueId, string version, int syncStatus)
+        {
+            this.Message = message;
+            this.UniqueId = uniqueId;
+            this.Version = version;
+            this.SyncStatus = syncStatus;
+        }
     }
     public class Flags
     {

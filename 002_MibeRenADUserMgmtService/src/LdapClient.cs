@@ -1,6 +1,6 @@
 using ActiveDs;
 using NLog;
-using SignalRMessageHandler;
+using static MibeRen.ADUserMgmt.Service.SignalRMessageHandler;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -624,6 +624,7 @@ namespace MibeRen.ADUserMgmt.Service
                     getuser.Invoke("SetPassword", newPassword);
                     // Writing 0 to lockoutTime is how a lockout is cleared.
                     getuser.Properties["LockOutTime"].Value = 0; //unlock account
+                    getuser.CommitChanges();
                     getuser.Close();
                     change = true;
                 }

@@ -17,7 +17,6 @@ using System.ComponentModel;
 using System.Net.Http;
 
 using System.Text.Json;
-using MibeRen.ADUserMgmt.Service.Configuration;
 
 namespace MibeRen.ADUserMgmt.Service
 {
@@ -907,6 +906,10 @@ namespace MibeRen.ADUserMgmt.Service
         /// </summary>
         private static readonly NLog.ILogger logger = LogManager.GetCurrentClassLogger();
         public static int PageSize { get; set; } 
+        /// <summary>
+        /// The directory client that every handler uses; the service start initialises it.
+        /// </summary>
+        public static LdapClient LdapClient { get; } = new LdapClient();
 
         /// <summary>
         /// Maps each command to its handler; filled once in the constructor, and a duplicate key
@@ -1263,7 +1266,7 @@ namespace MibeRen.ADUserMgmt.Service
                             logger.Trace("UniqueId {0} GetUsersByOusGroups Inside getOUsResponse groupname {1} Finished", ouRequest.UniqueUserId, group);
                         }
                     }
-                    List<LdapGroupUser>  lstOUsgroup = new LdapClient().FinalUserResult(lstLdapGroupUser, ouRequest.Usn);
+                    List<LdapGroupUser>  lstOUsgroup = LdapClient.FinalUserResult(lstLdapGroupUser, ouRequest.Usn);
                     // The returned USN is taken from the first group's ADGroup when any groups
                     // were collected, otherwise the request's own USN is echoed back unchanged.
                     output = new PostOUsResponse
@@ -1287,7 +1290,7 @@ namespace MibeRen.ADUserMgmt.Service
                     // OU-level results are appended after the group-user list, so FinalUserResult
                     // sees groups first and OU entries last.
                     lstLdapGroupUser.AddRange(LdapClient.GetOuInfo(ouRequest.OrganisationUnit, usn));
-                    List<LdapGroupUser> lstOUsgroup = new LdapClient().FinalUserResult(lstLdapGroupUser, ouRequest.Usn);
+                    List<LdapGroupUser> lstOUsgroup = LdapClient.FinalUserResult(lstLdapGroupUser, ouRequest.Usn);
                     logger.Trace("UniqueId {0} GetUsersByOusGroups Inside OrganisationUnit ouRequest.OrganisationUnit {1} finished", ouRequest.UniqueUserId, ouRequest.OrganisationUnit);
                     // Unlike the group branch, this branch reports the server's highest committed
                     // USN as the new watermark.

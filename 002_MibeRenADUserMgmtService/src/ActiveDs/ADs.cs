@@ -18,6 +18,22 @@ namespace ActiveDs
     }
 
     /// <summary>
+    /// A 64 bit directory value, such as a USN, split into two 32 bit halves.
+    /// </summary>
+    [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
+    [GuidAttribute("9068270B-0939-11D1-8BE1-00C04FD8D503")]
+    [TypeLibTypeAttribute(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FOleAutomation)]
+    [ComImportAttribute()]
+    public interface IADsLargeInteger
+    {
+        [DispId(0x00000002)] // HighPart dispid
+        int HighPart { [DispId(0x00000002)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] get; [DispId(0x00000002)][param: In][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] set; }
+
+        [DispId(0x00000003)] // LowPart dispid
+        int LowPart { [DispId(0x00000003)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] get; [DispId(0x00000003)][param: In][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] set; }
+    }
+
+    /// <summary>
     /// Dual interface: the declaration order defines the vtable slots, so members must not be
     /// reordered, removed or inserted. The dispatch ids serve late-bound calls.
     /// </summary>
