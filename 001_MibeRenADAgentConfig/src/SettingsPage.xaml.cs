@@ -5,6 +5,7 @@ using System.Windows;
 using FontAwesome.WPF;
 using NLog;
 using NLog.Config;
+using MibeRen.ADUserMgmt.Service;
 
 namespace MibeRen.AD.Agent.Config
 {
