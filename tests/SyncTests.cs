@@ -14,7 +14,7 @@ namespace MibeRen.ADUserMgmt.Tests
     /// </summary>
     public class SyncTests : AgentTest
     {
-        private static readonly object EngineeringComputers = new { Group = "Engineering Workstations", OrganisationUnit = "Engineering", Usn = 0 };
+        private static readonly object EngineeringComputers = new { Group = "Engineering Workstations", OrganisationUnit = "Engineering", Usn = 1 };
 
         private void LeaveGroup(string member)
         {
@@ -38,6 +38,7 @@ namespace MibeRen.ADUserMgmt.Tests
             Assert.Empty(second.GetProperty("Computers").EnumerateArray());
             Assert.Equal(new[] { ws02 }, second.GetProperty("RemovedComputers").EnumerateArray().Select(e => e.GetString()));
             Assert.Empty(Run(ADUserMgmtCommands.GetComputers, EngineeringComputers).GetProperty("RemovedComputers").EnumerateArray());
+            Assert.Equal(1023, LdapDB.GetMaxUSN(Flags.DeleteWorkStaionMaxUSN));
         }
 
         [Fact]
@@ -71,7 +72,7 @@ namespace MibeRen.ADUserMgmt.Tests
         [Fact]
         public void GetUsersByOusGroups_SendsNewUsersThenOneWhoLeft()
         {
-            var request = new { Group = new[] { "Sales" }, OrganisationUnit = "Staff", Usn = 0, UniqueUserId = "u1" };
+            var request = new { Group = new[] { "Sales" }, OrganisationUnit = "Staff", Usn = 1, UniqueUserId = "u1" };
             var first = Run(ADUserMgmtCommands.GetUsersByOusGroups, request).GetProperty("LdapGroupUser")[0];
             Assert.Equal("Sales", first.GetProperty("ADGroup").GetProperty("GroupName").GetString());
             Assert.Equal(new[] { "alice", "bob" }, Names(first.GetProperty("ADAzureUsers"), "onPremisesSamAccountName"));
@@ -80,6 +81,8 @@ namespace MibeRen.ADUserMgmt.Tests
             var second = Run(ADUserMgmtCommands.GetUsersByOusGroups, request).GetProperty("LdapGroupUser")[0].GetProperty("ADAzureUsers");
             Assert.Equal(new[] { "bob" }, Names(second, "onPremisesSamAccountName"));
             Assert.False(second[0].GetProperty("AccountEnabled").GetBoolean());
+            // The deleted users were looked up through the service's bound directory.
+            Assert.Equal(1023, LdapDB.GetMaxUSN(Flags.DeleteUserInfoMaxUSN));
         }
 
         [Fact]

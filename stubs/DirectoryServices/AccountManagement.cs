@@ -37,7 +37,7 @@ namespace System.DirectoryServices.AccountManagement
 
         internal Entry Entry => _underlying?.Entry;
 
-        protected Principal() { }
+        internal Principal() { }
 
         internal static Principal Of(Entry entry)
         {
@@ -85,9 +85,7 @@ namespace System.DirectoryServices.AccountManagement
 
     public class UserPrincipal : Principal
     {
-        public UserPrincipal() { }
-
-        public UserPrincipal(PrincipalContext context) { }
+        internal UserPrincipal() { }
 
         public string GivenName => Get("givenName");
         public string Surname => Get("sn");
@@ -123,7 +121,7 @@ namespace System.DirectoryServices.AccountManagement
 
     public class GroupPrincipal : Principal
     {
-        public GroupPrincipal() { }
+        internal GroupPrincipal() { }
 
         public GroupPrincipal(PrincipalContext context) { }
 
@@ -136,6 +134,7 @@ namespace System.DirectoryServices.AccountManagement
 
     public class ComputerPrincipal : Principal
     {
+        internal ComputerPrincipal() { }
     }
 
     public class PrincipalSearcher
