@@ -9,12 +9,10 @@ namespace System.DirectoryServices
 {
     public enum SearchScope { Base, OneLevel, Subtree }
 
-    public enum ReferralChasingOption { None = 0, Subordinate = 0x20, External = 0x40, All = 0x60 }
+    public enum ReferralChasingOption { None = 0, All = 0x60 }
 
     public class DirectorySearcher : IDisposable
     {
-        public DirectorySearcher() { }
-
         public DirectorySearcher(DirectoryEntry searchRoot) { SearchRoot = searchRoot; }
 
         public DirectorySearcher(string filter) { Filter = filter; }
@@ -70,7 +68,7 @@ namespace System.DirectoryServices
     {
         internal SearchResult(Entry entry, List<string> propertiesToLoad)
         {
-            Path = "LDAP://" + entry.Dn;
+            _path = "LDAP://" + entry.Dn;
             var names = propertiesToLoad.Count > 0 ? propertiesToLoad : Directory.Names(entry).ToList();
             Properties = new ResultPropertyCollection();
             foreach (string name in names.Where(n => !n.Equals("adspath", StringComparison.OrdinalIgnoreCase)))
@@ -81,14 +79,14 @@ namespace System.DirectoryServices
                     Properties.Add(name, values);
                 }
             }
-            Properties.Add("adspath", new List<object> { Path });
+            Properties.Add("adspath", new List<object> { _path });
         }
 
-        public string Path { get; }
+        private readonly string _path;
 
         public ResultPropertyCollection Properties { get; }
 
-        public DirectoryEntry GetDirectoryEntry() => new DirectoryEntry(Path);
+        public DirectoryEntry GetDirectoryEntry() => new DirectoryEntry(_path);
     }
 
     /// <summary>Keys are lower case; a missing property reads as an empty collection.</summary>
