@@ -94,15 +94,19 @@ namespace System.DirectoryServices.AccountManagement
 
         public bool? Enabled
         {
-            get => (GetLong("userAccountControl") & 0x2) == 0;
-            set => Set("userAccountControl", value == true ? GetLong("userAccountControl") & ~0x2 : GetLong("userAccountControl") | 0x2);
+            get => !HasFlag(0x2);
+            set => SetFlag(0x2, value != true);
         }
 
         public bool PasswordNeverExpires
         {
-            get => (GetLong("userAccountControl") & 0x10000) != 0;
-            set => Set("userAccountControl", value ? GetLong("userAccountControl") | 0x10000 : GetLong("userAccountControl") & ~0x10000);
+            get => HasFlag(0x10000);
+            set => SetFlag(0x10000, value);
         }
+
+        private bool HasFlag(long flag) => (GetLong("userAccountControl") & flag) != 0;
+
+        private void SetFlag(long flag, bool on) => Set("userAccountControl", on ? GetLong("userAccountControl") | flag : GetLong("userAccountControl") & ~flag);
 
         public bool IsAccountLockedOut() => GetLong("lockoutTime") != 0;
 
