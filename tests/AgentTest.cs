@@ -17,6 +17,9 @@ namespace MibeRen.ADUserMgmt.Tests
     {
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "agent-tests", Guid.NewGuid().ToString());
 
+        /// <summary>The text of the directory the stand-in reads now.</summary>
+        protected string Ldif { get; private set; }
+
         protected AgentTest()
         {
             Directory.CreateDirectory(Folder);
@@ -28,6 +31,7 @@ namespace MibeRen.ADUserMgmt.Tests
         /// <summary>Points the stand-in at a new directory file with this text.</summary>
         protected void UseDirectory(string ldif)
         {
+            Ldif = ldif;
             string file = Path.Combine(Folder, Guid.NewGuid() + ".ldif");
             File.WriteAllText(file, ldif);
             Environment.SetEnvironmentVariable("AD_STANDIN_LDIF", file);

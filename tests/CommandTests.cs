@@ -137,9 +137,12 @@ namespace MibeRen.ADUserMgmt.Tests
         [Fact]
         public void GetUsersByGroup_ListsTheUserMembers()
         {
+            UseDirectory(Ldif + "\ndn: CN=Enterprise Admins,CN=Users,DC=corp,DC=example,DC=com\nobjectClass: group\nname: Enterprise Admins\n" +
+                         "member: CN=Bob Jones,OU=Staff,DC=corp,DC=example,DC=com\n");
             var users = Run(ADUserMgmtCommands.GetUsersByGroup, new { Group = "Sales", Usn = 0 }).GetProperty("UserList");
             Assert.Equal(new[] { "alice", "bob" }, Strings(users, "SamAccountName"));
             Assert.True(users[0].GetProperty("IsAdministrator").GetBoolean());
+            Assert.True(users[1].GetProperty("IsAdministrator").GetBoolean());
             Assert.Equal("Alice Smith", users[0].GetProperty("CommonName").GetString());
         }
 
@@ -148,8 +151,8 @@ namespace MibeRen.ADUserMgmt.Tests
         {
             Assert.Equal(new[] { "Users", "Computers" }, Strings(Run(ADUserMgmtCommands.GetContainers, new { Usn = 0 }).GetProperty("Containers"), "Name"));
             Assert.Equal(new[] { "Computers" }, Strings(Run(ADUserMgmtCommands.GetContainers, new { Group = "comp", Usn = 0 }).GetProperty("Containers"), "Name"));
-            Assert.Equal(new[] { "WS01", "WS02", "WS03" }, Strings(Run(ADUserMgmtCommands.GetContainerComputers, new { Group = "Computers" }).GetProperty("Container"), "Name"));
-            Assert.Equal(6, Run(ADUserMgmtCommands.GetContainerUsers, new { Group = "Users" }).GetProperty("Container").GetArrayLength());
+            Assert.Equal(new[] { "WS03" }, Strings(Run(ADUserMgmtCommands.GetContainerComputers, new { Group = "Computers" }).GetProperty("Container"), "Name"));
+            Assert.Equal(new[] { "Frank Hill" }, Strings(Run(ADUserMgmtCommands.GetContainerUsers, new { Group = "Users" }).GetProperty("Container"), "Name"));
             Assert.Equal(new[] { "RegisteredDevices" }, Strings(Run(ADUserMgmtCommands.GetMsDsContainers, new { Usn = 0 }).GetProperty("Container"), "Name"));
         }
 

@@ -111,14 +111,30 @@ namespace MibeRen.ADUserMgmt.Tests
         }
 
         [Fact]
+        public void EnableDisableAgent_ReportsADisabledServiceAsZero()
+        {
+            Run(ADUserMgmtCommands.EnableDisableAgent, new { AgentName = Environment.MachineName, IsEnabled = 1, ActionType = 1 });
+
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => Bodies("/SaveLdapDirectory").Any(), 10000));
+            Assert.Equal(0, Bodies("/SaveLdapDirectory").Single().GetProperty("ldapSignalStatus").GetInt32());
+        }
+
+        [Fact]
         public void GetComputersByOu_PostsEachGroupOfTheOu()
         {
+            // Engineering Workstations -> Lab Group -> Lab PCs, which holds WS03.
+            UseDirectory(Ldif.Replace("member: CN=WS02,OU=Engineering,OU=Staff,DC=corp,DC=example,DC=com\n",
+                                      "member: CN=WS02,OU=Engineering,OU=Staff,DC=corp,DC=example,DC=com\nmember: CN=Lab Group,CN=Users,DC=corp,DC=example,DC=com\n") +
+                         "\ndn: CN=Lab Group,CN=Users,DC=corp,DC=example,DC=com\nobjectClass: group\nname: Lab Group\nmember: CN=Lab PCs,CN=Users,DC=corp,DC=example,DC=com\n" +
+                         "\ndn: CN=Lab PCs,CN=Users,DC=corp,DC=example,DC=com\nobjectClass: group\nname: Lab PCs\nmember: CN=WS03,CN=Computers,DC=corp,DC=example,DC=com\n");
             var answer = Run(ADUserMgmtCommands.GetComputers, new { OrganisationUnit = "Engineering", Usn = 0 });
 
             Assert.Empty(answer.GetProperty("Computers").EnumerateArray());
             var posted = Bodies("/ADJobs/AddUpdateWorkStaion").ToDictionary(b => b.GetProperty("ADGroups").GetProperty("GroupName").GetString(), b => b.GetProperty("Computers").GetArrayLength());
             Assert.Equal(2, posted["Engineering"]);
             Assert.Equal(2, posted["Engineering Workstations"]);
+            Assert.Equal(0, posted["Lab Group"]);
+            Assert.Equal(1, posted["Lab PCs"]);
         }
     }
 }

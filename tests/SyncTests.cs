@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using MibeRen.ADUserMgmt.Service;
 using NLog;
@@ -18,8 +17,7 @@ namespace MibeRen.ADUserMgmt.Tests
 
         private void LeaveGroup(string member)
         {
-            string sample = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample.ldif"));
-            UseDirectory(sample.Replace("member: " + member + "\n", string.Empty));
+            UseDirectory(Ldif.Replace("member: " + member + "\n", string.Empty));
         }
 
         private static string[] Names(System.Text.Json.JsonElement list, string field) =>
@@ -67,12 +65,17 @@ namespace MibeRen.ADUserMgmt.Tests
             Run(ADUserMgmtCommands.EnableDisableAgent, new { AgentName = Environment.MachineName, IsEnabled = 1, ActionType = 1 });
             Assert.Equal("1", LdapDB.GetConfig("IsDisableService"));
             Assert.Equal(2, Run(ADUserMgmtCommands.GetComputers, EngineeringComputers).GetProperty("Computers").GetArrayLength());
+
+            // The settings window drops the sync tables on a change of portal while the service runs.
+            LdapDB.DropTableWhileSwitchAgent();
+            Assert.Equal(2, Run(ADUserMgmtCommands.GetComputers, EngineeringComputers).GetProperty("Computers").GetArrayLength());
         }
 
         [Fact]
         public void GetUsersByOusGroups_SendsNewUsersThenOneWhoLeft()
         {
             var request = new { Group = new[] { "Sales" }, OrganisationUnit = "Staff", Usn = 1, UniqueUserId = "u1" };
+            UseDirectory(Ldif.Replace("mobile: +1 555 0102\n", "mobile: +1 555 0102\notherMobile: +1 555 0999\n"));
             var first = Run(ADUserMgmtCommands.GetUsersByOusGroups, request).GetProperty("LdapGroupUser")[0];
             Assert.Equal("Sales", first.GetProperty("ADGroup").GetProperty("GroupName").GetString());
             Assert.Equal(new[] { "alice", "bob" }, Names(first.GetProperty("ADAzureUsers"), "onPremisesSamAccountName"));
@@ -81,6 +84,7 @@ namespace MibeRen.ADUserMgmt.Tests
             var second = Run(ADUserMgmtCommands.GetUsersByOusGroups, request).GetProperty("LdapGroupUser")[0].GetProperty("ADAzureUsers");
             Assert.Equal(new[] { "bob" }, Names(second, "onPremisesSamAccountName"));
             Assert.False(second[0].GetProperty("AccountEnabled").GetBoolean());
+            Assert.Equal("+1 555 0999", second[0].GetProperty("OtherMobile").GetString());
             // The deleted users were looked up through the service's bound directory.
             Assert.Equal(1023, LdapDB.GetMaxUSN(Flags.DeleteUserInfoMaxUSN));
         }
@@ -88,12 +92,15 @@ namespace MibeRen.ADUserMgmt.Tests
         [Fact]
         public void GetUsersByOusGroups_ForAnOuSendsItsSubOusGroupsAndUsers()
         {
+            // The watermark is the largest USN under the OU: Staff changed after Engineering.
+            UseDirectory(Ldif.Replace("uSNChanged: 1001\n", "uSNChanged: 1050\n"));
             var groups = Run(ADUserMgmtCommands.GetUsersByOusGroups, new { OrganisationUnit = "Staff", Usn = 0 }).GetProperty("LdapGroupUser");
             var byName = groups.EnumerateArray().GroupBy(g => g.GetProperty("ADGroup").GetProperty("GroupName").GetString())
                                .ToDictionary(g => g.Key, g => Names(g.First().GetProperty("ADAzureUsers"), "onPremisesSamAccountName"));
             Assert.Equal(new[] { "carol", "dave", "erin" }, byName["Engineering"]);
             Assert.Equal(new[] { "alice", "bob" }, byName["Staff"]);
             Assert.Contains("Sales", byName.Keys);
+            Assert.Equal(1050, groups.EnumerateArray().First(g => g.GetProperty("ADGroup").GetProperty("GroupName").GetString() == "Staff").GetProperty("ADGroup").GetProperty("Usn").GetInt64());
         }
 
         [Fact]

@@ -524,9 +524,9 @@ namespace MibeRen.ADUserMgmt.Service
             {
                 for (int i = 0; i < groups.Count(); i++)
                 {
-                    // Only an exact name of "Domain Admins" counts here, unlike the other
-                    // overloads.
-                    if (groups.ElementAt(i).Name == "Domain Admins")
+                    if (groups.ElementAt(i).Name == "Domain Admins" ||
+                        groups.ElementAt(i).Name == "Administrators" ||
+                        groups.ElementAt(i).Name == "Enterprise Admins")
                     {
                         isAdmin = true;
                     }
@@ -980,8 +980,8 @@ namespace MibeRen.ADUserMgmt.Service
 
                 foreach (SearchResult searchResult in searchResults)
                 {
-                    // The last result read wins, not the largest value.
-                    maxUsn = Convert.ToInt64(GetField(searchResult.Properties["uSNChanged"], GetString));
+                    // The largest value read is kept.
+                    maxUsn = Math.Max(maxUsn, Convert.ToInt64(GetField(searchResult.Properties["uSNChanged"], GetString)));
 
                 }
                 // Name and GUID are read from the OU entry itself, not from the search results.
@@ -1174,12 +1174,11 @@ namespace MibeRen.ADUserMgmt.Service
                 var searchResults = searcher.FindAll();
                 foreach (SearchResult searchResult in searchResults)
                 {
-                    // name is used for both the first and fourth fields.
                     GroupInfo item = new GroupInfo(
                         GetField(searchResult.Properties["name"], GetString),
                         GetField(searchResult.Properties["sAMAccountName"], GetString),
                         GetField(searchResult.Properties["distinguishedName"], GetString),
-                        GetField(searchResult.Properties["name"], GetString),
+                        GetField(searchResult.Properties["cn"], GetString),
                         GetField(searchResult.Properties["objectCategory"], GetString),
                         ou,
                         GetField(searchResult.Properties["objectguid"], GetGuid),
@@ -1442,11 +1441,9 @@ namespace MibeRen.ADUserMgmt.Service
             adsPath = "LDAP://CN=" + name + "," + adsPath;
             using (var container1 = new DirectoryEntry(adsPath))
             {
-                // SearchRoot replaces the container entry given to the constructor. The search
-                // therefore covers everything under the root entry, not just this container.
                 var searcher = new DirectorySearcher(container1)
                 {
-                    SearchRoot = _directoryEntry,
+                    SearchRoot = container1,
                     Filter = "(&(objectCategory=computer))",
                     PageSize = PageSize
                 };
@@ -1494,10 +1491,9 @@ namespace MibeRen.ADUserMgmt.Service
             adsPath = "LDAP://CN=" + name + "," + adsPath;
             using (var container2 = new DirectoryEntry(adsPath))
             {
-                // As in GetContainerComputers, SearchRoot moves the search to the root entry.
                 var searcher = new DirectorySearcher(container2)
                 {
-                    SearchRoot = _directoryEntry,
+                    SearchRoot = container2,
                     Filter = "(&(objectCategory=user))",
                     PageSize = PageSize
                 };
@@ -2411,7 +2407,7 @@ namespace MibeRen.ADUserMgmt.Service
                                     item1.MobilePhone,
                                     item1.ExtensionAttribute4,
                                     false,
-                                    item1.MobilePhone,
+                                    item1.OtherMobile,
                                     "",
                                     0
                                     );
@@ -2718,8 +2714,8 @@ namespace MibeRen.ADUserMgmt.Service
                             // group found.
                             int fgi = 0;
                             NestedGroupsInfo nestedGroupsInfo = new NestedGroupsInfo();
-                            // A new visited set is made per group. GetNestedGroups adds only
-                            // direct child groups and does not recurse.
+                            // A new visited set is made per group. GetNestedGroups adds the child
+                            // groups at every depth.
                             GetNestedGroups(groupResult.Properties["name"][0].ToString(), new HashSet<string>(), nestedGroupsInfo);
 
                             if (nestedGroupsInfo.NestedGroups.Count > 0)
@@ -2861,6 +2857,7 @@ namespace MibeRen.ADUserMgmt.Service
                             GroupName = childGroup.Name,
                             GroupIdentifier = GetGroupAttribute(childGroup, "objectguid")
                         });
+                        GetNestedGroups(childGroup.Name, visited, result);
                     }
                 }
             }

@@ -74,7 +74,8 @@ namespace MibeRen.ADUserMgmt.Service
         }
 
         /// <summary>
-        /// Drops the sync tables and keeps the settings.
+        /// Drops the sync tables and keeps the settings; the tables are made again, empty, so that a
+        /// running service goes on syncing.
         /// </summary>
         public static void DropTableWhileSwitchAgent()
         {
@@ -82,6 +83,7 @@ namespace MibeRen.ADUserMgmt.Service
             {
                 Execute("DROP TABLE IF EXISTS " + table);
             }
+            CreateTable();
         }
 
         /// <summary>

@@ -98,13 +98,14 @@ namespace MibeRen.ADUserMgmt.Service
         }
 
         /// <summary>
-        /// Reports the agent's stored flags with the machine name to the portal.
+        /// Reports the agent's stored flags with the machine name to the portal; ldapSignalStatus is
+        /// 1 when the service is enabled, as the settings window sends it.
         /// </summary>
         public async Task UpdateAgentStatus()
         {
             string status = JsonSerializer.Serialize(new
             {
-                ldapSignalStatus = LdapDB.GetConfig(Enums.ConfigVaules.IsDisableService) == "1" ? 1 : 0,
+                ldapSignalStatus = LdapDB.GetConfig(Enums.ConfigVaules.IsDisableService) == "1" ? 0 : 1,
                 isDebugEnabled = LdapDB.GetConfig(Enums.ConfigVaules.IsDebugEnabled) == "1" ? 1 : 0,
                 systemName = Environment.MachineName
             });
