@@ -115,8 +115,8 @@ namespace MibeRen.ADUserMgmt.Tests
         {
             Run(ADUserMgmtCommands.EnableDisableAgent, new { AgentName = Environment.MachineName, IsEnabled = 1, ActionType = 1 });
 
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => Bodies("/SaveLdapDirectory").Any(), 10000));
-            Assert.Equal(0, Bodies("/SaveLdapDirectory").Single().GetProperty("ldapSignalStatus").GetInt32());
+            // The status is posted in the background; a late post of an earlier test may come first.
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => Bodies("/SaveLdapDirectory").Any(b => b.GetProperty("ldapSignalStatus").GetInt32() == 0), 10000));
         }
 
         [Fact]
