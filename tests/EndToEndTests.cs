@@ -53,6 +53,9 @@ namespace MibeRen.ADUserMgmt.Tests
             {
                 if (File.Exists(lockFile)) { Process.GetProcessById(int.Parse(File.ReadAllText(lockFile).Trim())).Kill(); }
                 portalProcess.Kill();
+                // Lets the output reader reach the end before the pipe is closed; otherwise it can
+                // read from the next file opened under the same descriptor.
+                portalProcess.WaitForExit();
             }
         }
 

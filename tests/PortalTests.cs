@@ -91,8 +91,8 @@ namespace MibeRen.ADUserMgmt.Tests
             var response = await new Common().SendApiResponse("{\"Code\":1}", "job-9", Enums.ApiUrls.LdapResponse, (int)Enums.SyncStatus.Completed);
 
             Assert.Equal(1, response.ResponseCode);
-            var post = _posts.Single();
-            Assert.Equal("/ADJobs/LdapResponse", post.Path);
+            // A status post of an earlier test may come in too; it goes to another path.
+            var post = _posts.Single(p => p.Path == "/ADJobs/LdapResponse");
             Assert.Equal("app-1", post.ApplicationId);
             Assert.Equal("{\"Message\":\"{\\u0022Code\\u0022:1}\",\"UniqueId\":\"job-9\",\"Version\":\"1.0.0.0\",\"SyncStatus\":1}", post.Body);
         }
