@@ -104,7 +104,7 @@ namespace MibeRen.ADUserMgmt.Service
             try
             {
                 // Build connection string
-                string connectionString = useSSL ? $"LDAPS://{server}" : $"LDAP://{server}";
+                string connectionString = useSSL ? $"LDAP://{server}:636" : $"LDAP://{server}";
                 _logger.Debug("Using connection string: {0}", connectionString);
 
                 // Create DirectoryEntry with specific credentials
@@ -147,7 +147,7 @@ namespace MibeRen.ADUserMgmt.Service
                             PageSize = 1,
                             SearchScope = System.DirectoryServices.SearchScope.Base
                         };
-                        var results = searcher.FindAll();
+                        using var results = searcher.FindAll();
                         if (results.Count > 0)
                         {
                             _logger.Debug("Connection successful. Server returned {0} results for base query", results.Count);
@@ -219,7 +219,7 @@ namespace MibeRen.ADUserMgmt.Service
         {
             List<ADGroup> groups;
             var searcher = new PrincipalSearcher { QueryFilter = parGroupPrincipal };
-            var allGroups = searcher.FindAll();
+            using var allGroups = searcher.FindAll();
             if (string.IsNullOrEmpty(organisationUnit))
             {
                 groups = allGroups.Select(x =>
@@ -352,8 +352,10 @@ namespace MibeRen.ADUserMgmt.Service
             }
             catch (Exception ex)
             {
-                // Errors are logged and the users gathered so far are returned.
+                // Errors are logged and rethrown, so a partial member list is never taken as
+                // the whole group.
                 _logger.Error(ex, "Exception GetUserListByGroupName for group:{0}", groupName);
+                throw;
             }
             return searchResult;
         }
@@ -730,7 +732,7 @@ namespace MibeRen.ADUserMgmt.Service
                 searcher.PropertiesToLoad.Add("name");
                 searcher.PropertiesToLoad.Add("objectguid");
 
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
 
                 foreach (SearchResult searchResult in searchResults)
                 {
@@ -761,7 +763,7 @@ namespace MibeRen.ADUserMgmt.Service
                 searcher.PropertiesToLoad.Add("name");
                 searcher.PropertiesToLoad.Add("objectguid");
 
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
 
                 foreach (SearchResult searchResult in searchResults)
                 {
@@ -783,7 +785,7 @@ namespace MibeRen.ADUserMgmt.Service
                 searcher.PropertiesToLoad.Add("name");
                 searcher.PropertiesToLoad.Add("objectguid");
 
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
 
                 foreach (SearchResult searchResult in searchResults)
                 {
@@ -817,7 +819,7 @@ namespace MibeRen.ADUserMgmt.Service
                 }
 
                 searcher.PropertiesToLoad.Add("name");
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
 
                 foreach (SearchResult searchResult in searchResults)
                 {
@@ -852,7 +854,7 @@ namespace MibeRen.ADUserMgmt.Service
 
             searcher.PropertiesToLoad.Add("name");
             searcher.PropertiesToLoad.Add("adspath");
-            var searchResults = searcher.FindAll();
+            using var searchResults = searcher.FindAll();
 
             foreach (SearchResult searchResult in searchResults)
             {
@@ -891,7 +893,7 @@ namespace MibeRen.ADUserMgmt.Service
             List<ADUserInfo> user = new List<ADUserInfo>();
             using (var directory = new DirectoryEntry(GetAdsPath(ouName, _categoryOrganizationalUnit)))
             {
-                SearchResultCollection result = GetSearchResult(directory, usn);
+                using SearchResultCollection result = GetSearchResult(directory, usn);
 
                 FillUserInfo(ouName, result, user);
             }
@@ -915,7 +917,7 @@ namespace MibeRen.ADUserMgmt.Service
                 searcher.PropertiesToLoad.Add("adspath");
                 searcher.PropertiesToLoad.Add("uSNChanged");
                 searcher.PropertiesToLoad.Add("distinguishedName");
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
 
                 string parentOu = string.Empty;
                 foreach (SearchResult searchResult in searchResults)
@@ -976,7 +978,7 @@ namespace MibeRen.ADUserMgmt.Service
                 searcher.PropertiesToLoad.Add("adspath");
                 searcher.PropertiesToLoad.Add("uSNChanged");
 
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
 
                 foreach (SearchResult searchResult in searchResults)
                 {
@@ -1171,7 +1173,7 @@ namespace MibeRen.ADUserMgmt.Service
                 searcher.PropertiesToLoad.Add("objectguid");
                 searcher.PropertiesToLoad.Add("uSNChanged");
 
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
                 foreach (SearchResult searchResult in searchResults)
                 {
                     GroupInfo item = new GroupInfo(
@@ -1212,7 +1214,7 @@ namespace MibeRen.ADUserMgmt.Service
                 searcher.PropertiesToLoad.Add("adspath");
                 searcher.PropertiesToLoad.Add("distinguishedName");
 
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
                 foreach (SearchResult searchResult in searchResults)
                 {
                     string ouName = GetField(searchResult.Properties["name"], GetString);
@@ -1295,7 +1297,7 @@ namespace MibeRen.ADUserMgmt.Service
                     searcher.PropertiesToLoad.Add("objectguid");
                     searcher.PropertiesToLoad.Add("adsPath");
                     searcher.PropertiesToLoad.Add("uSNChanged");
-                    var searchResults = searcher.FindAll();
+                    using var searchResults = searcher.FindAll();
 
                     //Get all groups and user of the matching the group name
                     string groupName = string.Empty;
@@ -1409,7 +1411,7 @@ namespace MibeRen.ADUserMgmt.Service
                 searcher.PropertiesToLoad.Add("objectcategory");
                 searcher.PropertiesToLoad.Add("name");
 
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
                 foreach (SearchResult searchResult in searchResults)
                 {
                     var c = new ContainerInfo(
@@ -1460,7 +1462,7 @@ namespace MibeRen.ADUserMgmt.Service
                 searcher.PropertiesToLoad.Add("objectcategory");
                 searcher.PropertiesToLoad.Add("name");
 
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
                 foreach (SearchResult searchResult in searchResults)
                 {
                     var c = new ContainerInfo(
@@ -1510,7 +1512,7 @@ namespace MibeRen.ADUserMgmt.Service
                 searcher.PropertiesToLoad.Add("objectcategory");
                 searcher.PropertiesToLoad.Add("name");
 
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
                 foreach (SearchResult searchResult in searchResults)
                 {
                     var c = new ContainerInfo(
@@ -1555,7 +1557,7 @@ namespace MibeRen.ADUserMgmt.Service
             searcher.PropertiesToLoad.Add("objectcategory");
             searcher.PropertiesToLoad.Add("name");
 
-            var searchResults = searcher.FindAll();
+            using var searchResults = searcher.FindAll();
             foreach (SearchResult searchResult in searchResults)
             {
                 var c = new ContainerInfo(
@@ -2055,7 +2057,7 @@ namespace MibeRen.ADUserMgmt.Service
                     searcher.Filter = "(&(isDeleted=TRUE)(objectClass=organizationalUnit)(uSNChanged>="+usn+"))";
 
                 searcher.PropertiesToLoad.Add("name");
-                var searchResults = searcher.FindAll();
+                using var searchResults = searcher.FindAll();
 
                 foreach (SearchResult searchResult in searchResults)
                 {
@@ -2246,7 +2248,7 @@ namespace MibeRen.ADUserMgmt.Service
                 deleteduser.PropertiesToLoad.Add("name");
                 deleteduser.PropertiesToLoad.Add("objectGUID");
                 deleteduser.PropertiesToLoad.Add("uSNChanged");
-                var searchResults = deleteduser.FindAll();
+                using var searchResults = deleteduser.FindAll();
 
                 foreach (SearchResult searchResult in searchResults)
                 {
@@ -2366,12 +2368,13 @@ namespace MibeRen.ADUserMgmt.Service
                         infoLites.Add(info);
                     }
 
+                    // The new and removed lists are rebuilt for each group. Nothing from one
+                    // group carries over into the next.
+                    newUserInfoLites = new List<ADUserInfo>();
+                    removedUserInfoLites = new List<ADUserInfo>();
                     UserInfoLites syncUserInfo = LdapDB.SyncUserInfo(infoLites);
                     if (syncUserInfo != null)
                     {
-                        // The new and removed lists are rebuilt for each group. Nothing from one
-                        // group carries over into the next.
-                        newUserInfoLites = new List<ADUserInfo>();
                         if (syncUserInfo.NewUserInfoLite != null)
                         {
 
@@ -2383,7 +2386,6 @@ namespace MibeRen.ADUserMgmt.Service
                             }
 
                         }
-                        removedUserInfoLites = new List<ADUserInfo>();
                         if (syncUserInfo.RemovedUserInfoLite != null)
                         {
                             foreach (var item1 in syncUserInfo.RemovedUserInfoLite)
@@ -2672,7 +2674,8 @@ namespace MibeRen.ADUserMgmt.Service
                                                     true, 
                                                     parentOu,
                                                     0);
-                    foreach (SearchResult searchResult in searcher.FindAll())
+                    using var computerResults = searcher.FindAll();
+                    foreach (SearchResult searchResult in computerResults)
                     {
                         ADComputerInfo computerInfo = new ADComputerInfo();
                         computerInfo.Name = searchResult.Properties["name"][0].ToString();
@@ -2708,7 +2711,8 @@ namespace MibeRen.ADUserMgmt.Service
                         searcherGroups.PropertiesToLoad.Add("objectguid");
                         searcherGroups.ReferralChasing = ReferralChasingOption.None;
                         // Iterate through the child objects
-                        foreach (SearchResult groupResult in searcherGroups.FindAll())
+                        using var groupResults = searcherGroups.FindAll();
+                        foreach (SearchResult groupResult in groupResults)
                         {
                             // fgi is reset for every group, so the block below runs once for each
                             // group found.
@@ -2756,7 +2760,8 @@ namespace MibeRen.ADUserMgmt.Service
                         searcher1.Filter = "(objectClass=organizationalUnit)";
                         searcher1.SearchScope = SearchScope.OneLevel;
                         searcher1.ReferralChasing = ReferralChasingOption.None;
-                        foreach (var subEntry1 in searcher1.FindAll())
+                        using var ouResults = searcher1.FindAll();
+                        foreach (var subEntry1 in ouResults)
                         {
                             // Recursion passes the top parentOu unchanged, so OUs at every depth
                             // report the same parent.

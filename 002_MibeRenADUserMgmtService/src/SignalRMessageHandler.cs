@@ -1030,6 +1030,7 @@ namespace MibeRen.ADUserMgmt.Service
                 ChangePasswordRequest request = JsonSerializer.Deserialize<ChangePasswordRequest>(strChangePasswordRequest);
                 logger.Trace("UniqueId {0} Getting ChangePassword Started..", request.UniqueId);
                 string uniqueId = !string.IsNullOrEmpty(request.UniqueId) ? request.UniqueId : Guid.NewGuid().ToString();
+                userName = uniqueId;
                 NLog.ScopeContext.PushProperty("UniqueId", uniqueId);
                 // The enabled and locked checks run before the change, so a disabled or locked
                 // account is reported with its own message instead of the generic LDAP error.
@@ -1061,8 +1062,6 @@ namespace MibeRen.ADUserMgmt.Service
                 // On an exception the full exception text, including the stack trace, is returned
                 // to the hub as the status.
                 output = new ChangePasswordResponse(0, ex.ToString());
-                // userName is never assigned in this method, so these log lines carry an empty
-                // value rather than the request's UniqueId.
                 logger.Error(ex, "exception UniqueId {0} Getting ChangePassword", userName);
             }
             logger.Debug("UniqueId {0} Getting ChangePassword response {1}", userName, JsonSerializer.Serialize(output));

@@ -5,10 +5,11 @@ using System.Runtime.CompilerServices;
 namespace ActiveDs 
 {
     /// <summary>
-    /// Inherits IADs, so its own members come after the inherited IADs slots in the vtable; the
-    /// GUID and dispatch ids must match the COM type library.
+    /// Inherits IADs, but COM interop lays out no inherited members, so this interface is bound
+    /// through IDispatch: each call goes by its dispatch id, which must match the COM type library.
     /// </summary>
     [GuidAttribute("3E37E320-17E2-11CF-ABC4-02608C9E7553")]
+    [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     [ComImportAttribute()]
     public interface IADsUser : IADs
@@ -45,7 +46,7 @@ namespace ActiveDs
     public interface IADs
     {
         [DispId(0x00010000)] // Name dispid
-        string Name { [DispId(0x00010000)][return: MarshalAs(UnmanagedType.BStr)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] get; [DispId(0x00010000)][param: In][param: MarshalAs(UnmanagedType.BStr)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] set; }
+        string Name { [DispId(0x00010000)][return: MarshalAs(UnmanagedType.BStr)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] get; }
 
         [DispId(0x00010001)] // Class dispid
         string Class { [DispId(0x00010001)][return: MarshalAs(UnmanagedType.BStr)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] get; }
@@ -55,6 +56,30 @@ namespace ActiveDs
 
         [DispId(0x00010003)] // ADsPath dispid
         string ADsPath { [DispId(0x00010003)][return: MarshalAs(UnmanagedType.BStr)][MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] get; }
+
+        string Parent { [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+        string Schema { [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+        void GetInfo();
+
+        void SetInfo();
+
+        [return: MarshalAs(UnmanagedType.Struct)]
+        object Get([In][MarshalAs(UnmanagedType.BStr)] string bstrName);
+
+        void Put([In][MarshalAs(UnmanagedType.BStr)] string bstrName, [In][MarshalAs(UnmanagedType.Struct)] object vProp);
+
+        /// <summary>
+        /// The result comes back as a VARIANT converted to object, so callers must cast it to the
+        /// type they expect.
+        /// </summary>
+        [DispId(0x00010008)] // GetEx dispid
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        [TypeLibFunc((short)(TypeLibTypeFlags.FNonExtensible |
+           TypeLibTypeFlags.FDispatchable))]
+        [return: MarshalAs(UnmanagedType.Struct)]
+        object GetEx([In][MarshalAs(UnmanagedType.BStr)] string PropertyName);
 
         /// <summary>
         /// The name is marshalled as a BSTR and the value as a VARIANT.
@@ -72,16 +97,5 @@ namespace ActiveDs
         [TypeLibFunc((short)(TypeLibTypeFlags.FNonExtensible |
            TypeLibTypeFlags.FDispatchable))]
         void GetInfoEx([In][MarshalAs(UnmanagedType.Struct)] object vProperties, [In] int lnReserved);
-
-        /// <summary>
-        /// The result comes back as a VARIANT converted to object, so callers must cast it to the
-        /// type they expect.
-        /// </summary>
-        [DispId(0x00010008)] // GetEx dispid
-        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
-        [TypeLibFunc((short)(TypeLibTypeFlags.FNonExtensible |
-           TypeLibTypeFlags.FDispatchable))]
-        [return: MarshalAs(UnmanagedType.Struct)]
-        object GetEx([In][MarshalAs(UnmanagedType.BStr)] string PropertyName);
     }
 }
