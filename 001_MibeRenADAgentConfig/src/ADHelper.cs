@@ -61,8 +61,8 @@ namespace MibeRen.AD.Agent.Config
                 {
                     return false;
                 }
-                // The member is bound by the name passed in; CreateUser passes a user principal
-                // name here.
+                // The member is bound by the name passed in, in the DOMAIN/user form that the
+                // machine provider resolves.
                 string serviceAccountName = string.Format(CultureInfo.CurrentUICulture, "WinNT://{0},user", userId);
                 directoryEntry.Invoke("Add", new Object[] { serviceAccountName });
                 directoryEntry.CommitChanges();
@@ -116,14 +116,13 @@ namespace MibeRen.AD.Agent.Config
             }
 
             // Only the local Administrators result decides what this method returns.
-            bool result = ADHelper.AddUserToLocalAdmin(userPrincipalName, "Administrators");
+            bool result = ADHelper.AddUserToLocalAdmin(Environment.UserDomainName + "/" + userName, "Administrators");
             logger.Debug("Added to local admins group");
             if (result)
             {
-                using (PrincipalContext pc = new PrincipalContext(ContextType.Machine))
+                using (PrincipalContext pc = new PrincipalContext(ContextType.Domain))
                 {
-                    // Logon rights are granted only when the user also resolves through the
-                    // machine context.
+                    // Logon rights are granted only when the new user resolves in the domain.
                     if (UserPrincipal.FindByIdentity(pc, IdentityType.SamAccountName, userName) != null)
                     {
                         logger.Debug("User found");
@@ -138,7 +137,7 @@ namespace MibeRen.AD.Agent.Config
                     }
                 }
             }
-            // Still true when the machine lookup finds no user and no logon rights were set.
+            // Still true when the domain lookup finds no user and no logon rights were set.
             return result;
         }
 

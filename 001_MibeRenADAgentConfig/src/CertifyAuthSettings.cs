@@ -24,7 +24,7 @@ namespace MibeRen.AD.Agent.Config
         /// <summary>
         /// HTTP Client
         /// </summary>
-        private static readonly HttpClient httpClient = new HttpClient();
+        private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
         /// <summary>
         /// method to extract sub domain
@@ -130,7 +130,6 @@ namespace MibeRen.AD.Agent.Config
                 HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, "https://ip4only.me/api/");
                 request.Content = new StringContent("Hello");
 
-                httpClient.Timeout = TimeSpan.FromSeconds(30);
                 var response = await httpClient.SendAsync(request).ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
                 {

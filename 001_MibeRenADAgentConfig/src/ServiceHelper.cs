@@ -307,8 +307,7 @@ namespace MibeRen.AD.Agent.Config
             // spaces; without them the service control manager would split the path at the first
             // space.
             IntPtr service = CreateService(OpenSCMHndle, "AuthXADAgent", "MibeRen AD Agent", 0xF003F, (uint)ServiceType.SERVICE_WIN32_OWN_PROCESS, (uint)ServiceStart.SERVICE_AUTO_START, (uint)ServiceError.SERVICE_ERROR_NORMAL, "\"" + filePath + "\"", null, null, null, userName, password);
-            // A zero handle means creation failed and the Win32 error is kept by SetLastError for
-            // the caller to read; the manager handle is left open on this path.
+            // A zero handle means creation failed; the manager handle is closed on both paths.
             if (service != IntPtr.Zero)
             {
                 logger.Debug("Created the service");
@@ -319,6 +318,7 @@ namespace MibeRen.AD.Agent.Config
             else
             {
                 logger.Error("Failed to create the service");
+                CloseServiceHandle(OpenSCMHndle);
                 return false;
             }
         }

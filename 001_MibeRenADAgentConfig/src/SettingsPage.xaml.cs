@@ -127,6 +127,8 @@ namespace MibeRen.AD.Agent.Config
                         await Task.Delay(5000).ConfigureAwait(false);
 
                         logger.Debug("Started service successfully");
+                        LdapDB.InsertupdateConfig("IsDisableService", Convert.ToString(disableservice));
+                        LdapDB.InsertupdateConfig("IsDebugEnabled", Convert.ToString(enableDiagnostics));
                         return true;
                     }
                     else
@@ -154,9 +156,10 @@ namespace MibeRen.AD.Agent.Config
                 // Waits a fixed two seconds for the stop to finish; if the service is still
                 // stopping, the start call below may not restart it.
                 await Task.Delay(2000).ConfigureAwait(false);
-                // A failed reconfiguration is reported, yet the service is still restarted and the
-                // method still returns true.
-                if (!ServiceHelper.ConfigureService(serviceFilePath, serviceUserName, servicePassword))
+                // A failed reconfiguration is reported and the service is still restarted; the
+                // method returns true only when both the reconfiguration and the restart succeed.
+                bool configured = ServiceHelper.ConfigureService(serviceFilePath, serviceUserName, servicePassword);
+                if (!configured)
                 {
                     logger.Error("Failed to configure service {0}", System.Runtime.InteropServices.Marshal.GetLastWin32Error());
                     await Dispatcher.InvokeAsync(() =>
@@ -164,14 +167,14 @@ namespace MibeRen.AD.Agent.Config
                         xStatus.Text = "Failed to configure AD agent service.";
                     });
                 }
-                ServiceHelper.StartService();
+                bool started = ServiceHelper.StartService();
                 await Task.Delay(5000).ConfigureAwait(false);
 
                 // The two flags are stored as "0" or "1" on both paths, which is the form
                 // ReadConfig compares against.
                 LdapDB.InsertupdateConfig("IsDisableService", Convert.ToString(disableservice));
                 LdapDB.InsertupdateConfig("IsDebugEnabled", Convert.ToString(enableDiagnostics));
-                return true;
+                return configured && started;
             }
             LdapDB.InsertupdateConfig("IsDisableService", Convert.ToString(disableservice));
             LdapDB.InsertupdateConfig("IsDebugEnabled", Convert.ToString(enableDiagnostics));
