@@ -35,7 +35,7 @@ namespace MibeRen.ADUserMgmt.Tests
             portalProcess.BeginOutputReadLine();
             try
             {
-                Start("mono-service", $"-l:{lockFile} -d:. MibeRen.ADUserMgmt.Service.exe", Path.Combine(root, "002_MibeRenADUserMgmtService", "src", "bin", "Debug", "net48")).WaitForExit();
+                Start("mono-service", $"-l:{lockFile} -d:. MibeRen.ADUserMgmt.Service.exe", Path.Combine(root, "MibeRen.ADUserMgmt.Service", "bin", "Debug", "net48")).WaitForExit();
                 using var http = new HttpClient();
                 string answer = null;
                 for (int i = 0; i < 60 && answer == null; i++)
