@@ -1,9 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Globalization;
-using System.Windows;
 using NLog;
 
 namespace MibeRen.AD.Agent.Config

@@ -1,11 +1,9 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using MibeRen.AD.Agent.Config;
 using NLog;
 
 namespace MibeRen.AD.Agent.Config

@@ -2,7 +2,6 @@ using System;
 using System.Configuration;
 using System.Threading.Tasks;
 using System.Windows;
-using FontAwesome.WPF;
 using NLog;
 using NLog.Config;
 using MibeRen.ADUserMgmt.Service;

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace MibeRen.ADUserMgmt.Service
 {
     /// <summary>

@@ -2,21 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Text.Json;
 using System.Threading.Tasks;
-using System.DirectoryServices;
 using NLog;
 using System.Threading;
-using System.DirectoryServices.AccountManagement;
-using System.Collections.Concurrent;
-using System.Security.Principal;
-using System.DirectoryServices.ActiveDirectory;
-using Microsoft.Win32;
-using System.Text;
-using System.Security.AccessControl;
 using System.Reflection;
 using MibeRen.AD.Agent.Config;
-using static MibeRen.ADUserMgmt.Service.Enums;
 
 namespace MibeRen.ADUserMgmt.Service
 {

@@ -12,7 +12,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 

@@ -1,8 +1,3 @@
-using System.Security.Principal;
-using System.Security;
-using NLog;
-using System.DirectoryServices;
-
 namespace MibeRen.ADUserMgmt.Service
 {
     /// <summary>

@@ -1,12 +1,4 @@
 using System;
-using System.DirectoryServices;
-using Microsoft.Data.Sqlite;
-using System.Text.Json;
-using System.Security.Cryptography;
-using System.Resources;
-using NLog.Fluent;
-using System.Data.Common;
-using NLog;
 
 namespace MibeRen.ADUserMgmt.Service
 {

@@ -1,9 +1,5 @@
-using Microsoft.Win32;
 using System;
-using System.DirectoryServices.AccountManagement;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Security.Principal;
 
 namespace MibeRen.ADUserMgmt.Service
 {

@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.DirectoryServices;
-using System.DirectoryServices.AccountManagement;
-using System.Security.Policy;
 
 namespace MibeRen.ADUserMgmt.Service
 {

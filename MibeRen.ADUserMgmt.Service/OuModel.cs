@@ -1,6 +1,3 @@
-using System.DirectoryServices;
-using NLog;
-
 namespace MibeRen.ADUserMgmt.Service
 {
     /// <summary>

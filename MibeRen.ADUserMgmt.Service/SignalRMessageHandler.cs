@@ -1,21 +1,9 @@
-using Microsoft.AspNetCore.SignalR.Client;
 using NLog;
-using NLog.Config;
-using NLog.Targets;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.ServiceProcess;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
-using System.Linq;
-using Microsoft.Data.Sqlite;
-using System.Management;
-using System.Configuration.Install;
-using System.ComponentModel;
-using System.Net.Http;
-
 using System.Text.Json;
 
 namespace MibeRen.ADUserMgmt.Service
