@@ -299,10 +299,10 @@ namespace MibeRen.AD.Agent.Config
 
         public static bool CreateService(string filePath, string userName, string password)
         {
-            // Requests every manager right, 0xF003F, which matches SC_MANAGER_ALL_ACCESS; creating
-            // a service needs at least SC_MANAGER_CREATE_SERVICE, so without elevation the handle
-            // is zero and the create call below fails.
-            IntPtr OpenSCMHndle = OpenSCManager(null, null, 0xF003F);
+            // Requests every manager right; creating a service needs at least
+            // SC_MANAGER_CREATE_SERVICE, so without elevation the handle is zero and the create
+            // call below fails.
+            IntPtr OpenSCMHndle = OpenSCManager(null, null, (uint)ScmAccess.SC_MANAGER_ALL_ACCESS);
             // The binary path is wrapped in quotes because the path under Program Files contains
             // spaces; without them the service control manager would split the path at the first
             // space.
@@ -415,7 +415,7 @@ namespace MibeRen.AD.Agent.Config
             // Get a local handle to the service control
             // manager database by using the OpenSCManager
             // function and requesting all access rights.
-            IntPtr hmanager = OpenSCManager(null, null, 0xF003F);
+            IntPtr hmanager = OpenSCManager(null, null, (uint)ScmAccess.SC_MANAGER_ALL_ACCESS);
             // Both handles are closed in reverse order of opening; the result stays false whenever
             // either handle could not be opened.
             if (hmanager != IntPtr.Zero)

@@ -42,15 +42,15 @@ namespace MibeRen.AD.Agent.Config
             {
                 logger.Trace("ReadConfig");
                 LdapDB.CreateConfigTable();
-                xServiceUserName.Text = LdapDB.GetConfig("serviceUserName");
-                xServerUrl.Text = LdapDB.GetConfig("ServerUrl");
-                xAppKey.Text = LdapDB.GetConfig("ApplicationId");
-                xSecretKey.Text = LdapDB.GetConfig("ApplicationKey");
-                DefaultDeviceId = LdapDB.GetConfig("DeviceId");
-                string servicePwd = GetDecryptedMessage(LdapDB.GetConfig("servicePassword"), Convert.ToString(xAppKey.Text));
+                xServiceUserName.Text = LdapDB.GetConfig(Enums.ConfigVaules.ServiceUserName);
+                xServerUrl.Text = LdapDB.GetConfig(Enums.ConfigVaules.ServerUrl);
+                xAppKey.Text = LdapDB.GetConfig(Enums.ConfigVaules.ApplicationId);
+                xSecretKey.Text = LdapDB.GetConfig(Enums.ConfigVaules.ApplicationKey);
+                DefaultDeviceId = LdapDB.GetConfig(Enums.ConfigVaules.DeviceId);
+                string servicePwd = GetDecryptedMessage(LdapDB.GetConfig(Enums.ConfigVaules.servicePassword), Convert.ToString(xAppKey.Text));
                 this.xServicePassword.Password = servicePwd;
-                xEnableDiagnostics.IsChecked = LdapDB.GetConfig("IsDebugEnabled") == "1";
-                xDisableservice.IsChecked = LdapDB.GetConfig("IsDisableService") == "1";
+                xEnableDiagnostics.IsChecked = LdapDB.GetConfig(Enums.ConfigVaules.IsDebugEnabled) == "1";
+                xDisableservice.IsChecked = LdapDB.GetConfig(Enums.ConfigVaules.IsDisableService) == "1";
             }
             catch (Exception ex)
             {
@@ -78,17 +78,17 @@ namespace MibeRen.AD.Agent.Config
             LdapDB.CreateConfigTable();
             string serviceFilePath = Environment.GetEnvironmentVariable("ProgramFiles") + "\\MibeRen AD Agent\\MibeRen.ADUserMgmt.Service.exe";
             string hostname = CertifyAuthSettings.GetSubdomain(serverUrl);
-            LdapDB.InsertupdateConfig("HostName", Convert.ToString(hostname));
-            LdapDB.InsertupdateConfig("ServerUrl", Convert.ToString(serverUrl));
-            LdapDB.InsertupdateConfig("ApplicationId", Convert.ToString(appKey));
-            LdapDB.InsertupdateConfig("ApplicationKey", Convert.ToString(secretKey));
-            LdapDB.InsertupdateConfig("DeviceId", Convert.ToString(DefaultDeviceId));
-            LdapDB.InsertupdateConfig("serviceUserName", Convert.ToString(serviceUserName));
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.HostName, Convert.ToString(hostname));
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ServerUrl, Convert.ToString(serverUrl));
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ApplicationId, Convert.ToString(appKey));
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ApplicationKey, Convert.ToString(secretKey));
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.DeviceId, Convert.ToString(DefaultDeviceId));
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ServiceUserName, Convert.ToString(serviceUserName));
             // The password is stored encrypted with a key built from the application ID, so
             // changing the ID without saving again makes the stored password unreadable when the
             // settings are next read.
             string encrypServicePassword = GetEncryptedMessage(Convert.ToString(servicePassword), Convert.ToString(appKey));
-            LdapDB.InsertupdateConfig("servicePassword", Convert.ToString(encrypServicePassword));
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.servicePassword, Convert.ToString(encrypServicePassword));
             // Turns Debug logging on or off for every rule at once; ReconfigExistingLoggers is
             // needed so loggers that already exist pick up the change.
             if (enableDiagnostics > 0)
@@ -126,8 +126,8 @@ namespace MibeRen.AD.Agent.Config
                         await Task.Delay(5000).ConfigureAwait(false);
 
                         logger.Debug("Started service successfully");
-                        LdapDB.InsertupdateConfig("IsDisableService", Convert.ToString(disableservice));
-                        LdapDB.InsertupdateConfig("IsDebugEnabled", Convert.ToString(enableDiagnostics));
+                        LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDisableService, Convert.ToString(disableservice));
+                        LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDebugEnabled, Convert.ToString(enableDiagnostics));
                         return true;
                     }
                     else
@@ -171,12 +171,12 @@ namespace MibeRen.AD.Agent.Config
 
                 // The two flags are stored as "0" or "1" on both paths, which is the form
                 // ReadConfig compares against.
-                LdapDB.InsertupdateConfig("IsDisableService", Convert.ToString(disableservice));
-                LdapDB.InsertupdateConfig("IsDebugEnabled", Convert.ToString(enableDiagnostics));
+                LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDisableService, Convert.ToString(disableservice));
+                LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDebugEnabled, Convert.ToString(enableDiagnostics));
                 return configured && started;
             }
-            LdapDB.InsertupdateConfig("IsDisableService", Convert.ToString(disableservice));
-            LdapDB.InsertupdateConfig("IsDebugEnabled", Convert.ToString(enableDiagnostics));
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDisableService, Convert.ToString(disableservice));
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDebugEnabled, Convert.ToString(enableDiagnostics));
             return false;
         }
         private async void SaveButton_ClickAsync(object sender, RoutedEventArgs e)
@@ -203,7 +203,7 @@ namespace MibeRen.AD.Agent.Config
                 await Task.Delay(100).ConfigureAwait(false);
                 // The host name saved before this run is read first so that, after a successful
                 // save, a change of server can be detected by comparing it with the new one.
-                string dbHostName = LdapDB.GetConfig("HostName").ToLower();
+                string dbHostName = LdapDB.GetConfig(Enums.ConfigVaules.HostName).ToLower();
                 if (await ConfigureADService(serviceUserName, servicePassword).ConfigureAwait(false))
                 {
                     if (await CertifyAuthSettings.SendSaveLdapDirToServer(applicationKey, secretKey, serverUrl, ldapSignalStatus, isDebugEnabled).ConfigureAwait(false))

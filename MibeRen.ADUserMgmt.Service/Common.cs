@@ -48,7 +48,7 @@ namespace MibeRen.ADUserMgmt.Service
                     // Each batch is posted on its own, and the whole run goes on after a failed
                     // one. So a later batch can reach the server while an earlier one sits in
                     // local storage waiting to be sent again.
-                    if ((await APIRequest(HttpMethod.Post, batchJson, "ADJobs/AddUpdateWorkStaion").ConfigureAwait(false)).ResponseCode != 1)
+                    if ((await APIRequest(HttpMethod.Post, batchJson, Enums.ApiUrls.LdapWorkStation).ConfigureAwait(false)).ResponseCode != 1)
                     {
                         _logger.Error("SendWorkstationApiResponse APIRequest failed for batch starting at index {0} uniqueid: {1}", index.ToString(), genericRequest.UniqueId);
                         // A failed batch is stored as the exact JSON object built for it, so a
@@ -119,7 +119,7 @@ namespace MibeRen.ADUserMgmt.Service
 
                     // Serialize the batch and send it
                     var botResString = System.Text.Json.JsonSerializer.Serialize(batchResult);
-                    if ((await APIRequest(HttpMethod.Post, botResString, "ADJobs/AddUpdateWorkStaion").ConfigureAwait(false)).ResponseCode != 1)
+                    if ((await APIRequest(HttpMethod.Post, botResString, Enums.ApiUrls.LdapWorkStation).ConfigureAwait(false)).ResponseCode != 1)
                     {
                         _logger.Error("SendWorkstationApiResponse APIRequest failed for batch starting at uniqueid: {0}", genericRequest.UniqueId);
                         AttachBatchProcessStatusId(batchResult);
@@ -171,7 +171,7 @@ namespace MibeRen.ADUserMgmt.Service
 
                     // Serialize the batch and send it
                     var botResString = System.Text.Json.JsonSerializer.Serialize(batchResult);
-                    if ((await APIRequest(HttpMethod.Post, botResString, "ADJobs/AddUpdateWorkStaion").ConfigureAwait(false)).ResponseCode != 1)
+                    if ((await APIRequest(HttpMethod.Post, botResString, Enums.ApiUrls.LdapWorkStation).ConfigureAwait(false)).ResponseCode != 1)
                     {
                         _logger.Error("SendWorkstationApiResponse APIRequest failed for batch starting at uniqueid: {0}", genericRequest.UniqueId);
                         AttachBatchProcessStatusId(batchResult);
@@ -222,7 +222,7 @@ namespace MibeRen.ADUserMgmt.Service
 
                     // Serialize the batch and send it
                     var botResString = System.Text.Json.JsonSerializer.Serialize(batchResult);
-                    if ((await APIRequest(HttpMethod.Post, botResString, "ADJobs/AddUpdateWorkStaion").ConfigureAwait(false)).ResponseCode != 1)
+                    if ((await APIRequest(HttpMethod.Post, botResString, Enums.ApiUrls.LdapWorkStation).ConfigureAwait(false)).ResponseCode != 1)
                     {
                         _logger.Error("SendWorkstationApiResponse APIRequest failed for batch starting at uniqueid: {0}", genericRequest.UniqueId);
                         AttachBatchProcessStatusId(batchResult);
@@ -236,7 +236,7 @@ namespace MibeRen.ADUserMgmt.Service
 
                     // Send the no data response to API
                     var noDataResponseJson = System.Text.Json.JsonSerializer.Serialize(result);
-                    if ((await APIRequest(HttpMethod.Post, noDataResponseJson, "ADJobs/AddUpdateWorkStaion").ConfigureAwait(false)).ResponseCode != 1)
+                    if ((await APIRequest(HttpMethod.Post, noDataResponseJson, Enums.ApiUrls.LdapWorkStation).ConfigureAwait(false)).ResponseCode != 1)
                     {
                         _logger.Error("SendWorkstationApiResponse APIRequest failed for batch starting at uniqueid: {0}", genericRequest.UniqueId);
                         // The stored object is the original result, not a copy, so the stored JSON
@@ -308,7 +308,7 @@ namespace MibeRen.ADUserMgmt.Service
                 // Slashes are trimmed on both sides so exactly one joins the base and the path.
                 // For example, a base ending in "/" and the action "ADJobs/AddLdapUsers" give
                 // "base/ADJobs/AddLdapUsers". SendApiResponse joins them with no trimming.
-                var requestUri = $"{LdapDB.GetConfig(Enums.ConfigVaules.ServerUrl.ToString()).TrimEnd('/')}/{actionUrl.TrimStart('/')}";
+                var requestUri = $"{LdapDB.GetConfig(Enums.ConfigVaules.ServerUrl).TrimEnd('/')}/{actionUrl.TrimStart('/')}";
                 _logger.Debug("URL: {0}", requestUri);
                 // At Debug level the whole request body, with user and workstation data, is
                 // written to the log.
@@ -316,11 +316,11 @@ namespace MibeRen.ADUserMgmt.Service
                 var request = new HttpRequestMessage(httpMethod, requestUri) { Content = httpContent };
 
                 // Add custom headers for the HTTP request
-                request.Headers.Add("ApplicationId", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationId.ToString()));
+                request.Headers.Add("ApplicationId", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationId));
                 // These values are read from configuration on every call. A change in the database
                 // takes effect on the next request without a restart.
-                request.Headers.Add("ApplicationKey", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationKey.ToString()));
-                request.Headers.Add("CompanyHostName", LdapDB.GetConfig(Enums.ConfigVaules.HostName.ToString()));
+                request.Headers.Add("ApplicationKey", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationKey));
+                request.Headers.Add("CompanyHostName", LdapDB.GetConfig(Enums.ConfigVaules.HostName));
                 // Headers are set on each request rather than on the shared client, so concurrent
                 // calls do not share them.
                 request.Headers.Remove("Authorization");
@@ -380,7 +380,7 @@ namespace MibeRen.ADUserMgmt.Service
                 var httpContent = new StringContent(System.Text.Json.JsonSerializer.Serialize(apiResponseModel), System.Text.Encoding.UTF8, "application/json");
 
                 // Construct the full URL using the server URL from the configuration
-                var URL = LdapDB.GetConfig(Enums.ConfigVaules.ServerUrl.ToString()) + actionUrl;
+                var URL = LdapDB.GetConfig(Enums.ConfigVaules.ServerUrl) + actionUrl;
                 _logger.Trace("URL:{0}", URL);
                 _logger.Trace("{0}", System.Text.Json.JsonSerializer.Serialize(apiResponseModel));
                 // Create an HTTP POST request with the URL and set the content and headers
@@ -389,9 +389,9 @@ namespace MibeRen.ADUserMgmt.Service
                 {
                     Content = httpContent
                 };
-                request.Headers.Add("ApplicationId", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationId.ToString()));
-                request.Headers.Add("ApplicationKey", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationKey.ToString()));
-                request.Headers.Add("CompanyHostName", LdapDB.GetConfig(Enums.ConfigVaules.HostName.ToString()));
+                request.Headers.Add("ApplicationId", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationId));
+                request.Headers.Add("ApplicationKey", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationKey));
+                request.Headers.Add("CompanyHostName", LdapDB.GetConfig(Enums.ConfigVaules.HostName));
                 request.Headers.Remove("Authorization");
 
                 // Send the HTTP request using the shared client instance
@@ -467,7 +467,7 @@ namespace MibeRen.ADUserMgmt.Service
                         _logger.Debug("UsersBatchProcess messageText {0}  uniqueid: {1}", messageText, genericRequest.UniqueId);
                         // Unlike the workstation path, there is no pause between user batches, and
                         // this await does not use ConfigureAwait(false).
-                        if ((await APIRequest(HttpMethod.Post, messageText, "ADJobs/AddLdapUsers")).ResponseCode != 1)
+                        if ((await APIRequest(HttpMethod.Post, messageText, Enums.ApiUrls.LdapUser)).ResponseCode != 1)
                         {
                             _logger.Error("UsersBatchProcess APIRequest failed for batch starting at index {0} uniqueid: {1}", j.ToString(), genericRequest.UniqueId);
                             AttachBatchUserProcessStatusId(post);

@@ -137,15 +137,13 @@ namespace MibeRen.ADUserMgmt.Service
         {
             public const string LdapUser = "ADJobs/AddLdapUsers";
             /// <summary>
-            /// The path matches the literal used in Common, spelling included. Changing one without
-            /// the other splits the endpoints.
+            /// The portal's own path, spelling included.
             /// </summary>
             public const string LdapWorkStation = "ADJobs/AddUpdateWorkStaion";
             public const string LdapResponse = "ADJobs/LdapResponse";
         }
         /// <summary>
-        /// The values are the keys for configuration lookups. Calling ToString on them gives back
-        /// the same string.
+        /// The values are the keys for configuration lookups.
         /// </summary>
         public static class ConfigVaules
         {

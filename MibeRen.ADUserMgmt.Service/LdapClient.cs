@@ -1708,7 +1708,7 @@ namespace MibeRen.ADUserMgmt.Service
                 if (usn > 0)
                 {
                     //to sync the deleted Workstation
-                    long maxUsnComputer = LdapDB.GetMaxUSN("DeletedWorkstation");
+                    long maxUsnComputer = LdapDB.GetMaxUSN(Flags.DeleteWorkStaionMaxUSN);
 
                     // Deleted workstations are synced before the current members. A machine that
                     // was deleted and then registered again must be marked disabled first, so that
@@ -2197,7 +2197,7 @@ namespace MibeRen.ADUserMgmt.Service
                 // point. If none were found, the stored value stays as it was.
                 if (maxUsn > 0)
                 {
-                    LdapDB.InsertupdateMetaMaxUSN("DeletedUser", maxUsn);
+                    LdapDB.InsertupdateMetaMaxUSN(Flags.DeleteUserInfoMaxUSN, maxUsn);
                 }
 
                 _logger.Debug("GetDeletedUsers Complementd deleteuserCount {0}", deletedAdUserInfo.Count);
@@ -2280,7 +2280,7 @@ namespace MibeRen.ADUserMgmt.Service
                 // searches from the same point.
                 if(maxuSNChanged > 0)
                 {
-                    LdapDB.InsertupdateMetaMaxUSN("DeletedWorkstation", maxuSNChanged);
+                    LdapDB.InsertupdateMetaMaxUSN(Flags.DeleteWorkStaionMaxUSN, maxuSNChanged);
                 }
             }
 
@@ -2318,7 +2318,7 @@ namespace MibeRen.ADUserMgmt.Service
                 // skips this step.
                 if (usn > 0)
                 {
-                    long maxUsnUser = LdapDB.GetMaxUSN("DeletedUser");
+                    long maxUsnUser = LdapDB.GetMaxUSN(Flags.DeleteUserInfoMaxUSN);
 
                     //to sync the deleted USER  
                     GetDeletedUsers(maxUsnUser, ref deletedAdUserInfo);

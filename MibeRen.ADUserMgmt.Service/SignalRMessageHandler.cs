@@ -1606,13 +1606,13 @@ namespace MibeRen.ADUserMgmt.Service
                     string configName = string.Empty;
                     // ActionType 1 stores the IsDisableService flag and 2 stores IsDebugEnabled;
                     // any other value stores nothing and returns Code 0.
-                    if (enableDisableAgentRequest.ActionType == 1) //For Enable
+                    if (enableDisableAgentRequest.ActionType == (int)Enums.ActionType.DisableService) //For Enable
                     {
-                        configName = "IsDisableService";
+                        configName = Enums.ConfigVaules.IsDisableService;
                     }
-                    else if (enableDisableAgentRequest.ActionType == 2)//For Debug
+                    else if (enableDisableAgentRequest.ActionType == (int)Enums.ActionType.DebugEnabled)//For Debug
                     {
-                        configName = "IsDebugEnabled";
+                        configName = Enums.ConfigVaules.IsDebugEnabled;
                     }
                     else
                     {
@@ -1626,7 +1626,7 @@ namespace MibeRen.ADUserMgmt.Service
                         // IsEnabled is written to config as its integer text, for example "1" or
                         // "0", before the runtime change is applied.
                         LdapDB.InsertupdateConfig(configName, enableDisableAgentRequest.IsEnabled.ToString());
-                        if (enableDisableAgentRequest.ActionType == 2)
+                        if (enableDisableAgentRequest.ActionType == (int)Enums.ActionType.DebugEnabled)
                         {
                             if (enableDisableAgentRequest.IsEnabled == 1)
                             {
@@ -1651,7 +1651,7 @@ namespace MibeRen.ADUserMgmt.Service
                             // out.
                             logger.Debug("UniqueId {0} Getting InsertupdateConfig Finished..", enableDisableAgentRequest.UniqueId);
                         }
-                        else if (enableDisableAgentRequest.ActionType == 1)
+                        else if (enableDisableAgentRequest.ActionType == (int)Enums.ActionType.DisableService)
                         {
                             if (enableDisableAgentRequest.IsEnabled == 1)
                             {
