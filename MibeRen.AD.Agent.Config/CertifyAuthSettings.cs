@@ -68,8 +68,7 @@ namespace MibeRen.AD.Agent.Config
                 // %ALLUSERSPROFILE%\MibeRen\RDPServerConfig.json.
                 string allUsersFolderPath = Environment.GetEnvironmentVariable("ALLUSERSPROFILE") + "\\MibeRen";
                 string configFilePath = $"{allUsersFolderPath}\\RDPServerConfig.json";
-                string configJson = String.Empty;
-                configJson = System.IO.File.ReadAllText(configFilePath);
+                string configJson = System.IO.File.ReadAllText(configFilePath);
                 // Any read or parse error, including a missing file, returns null, so callers must
                 // handle null.
                 return JsonSerializer.Deserialize<PortalConfig>(configJson);
@@ -223,8 +222,7 @@ namespace MibeRen.AD.Agent.Config
                     Content = httpContent
                 };
 
-                var cts = new System.Threading.CancellationTokenSource();
-                using (var response = await httpClient.SendAsync(httpRequestMessage, cts.Token).ConfigureAwait(false))
+                using (var response = await httpClient.SendAsync(httpRequestMessage).ConfigureAwait(false))
                 {
                     if (response.IsSuccessStatusCode)
                     {

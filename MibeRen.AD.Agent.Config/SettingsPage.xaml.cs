@@ -47,7 +47,7 @@ namespace MibeRen.AD.Agent.Config
                 xAppKey.Text = LdapDB.GetConfig(Enums.ConfigVaules.ApplicationId);
                 xSecretKey.Text = LdapDB.GetConfig(Enums.ConfigVaules.ApplicationKey);
                 DefaultDeviceId = LdapDB.GetConfig(Enums.ConfigVaules.DeviceId);
-                string servicePwd = GetDecryptedMessage(LdapDB.GetConfig(Enums.ConfigVaules.servicePassword), Convert.ToString(xAppKey.Text));
+                string servicePwd = GetDecryptedMessage(LdapDB.GetConfig(Enums.ConfigVaules.servicePassword), xAppKey.Text);
                 this.xServicePassword.Password = servicePwd;
                 xEnableDiagnostics.IsChecked = LdapDB.GetConfig(Enums.ConfigVaules.IsDebugEnabled) == "1";
                 xDisableservice.IsChecked = LdapDB.GetConfig(Enums.ConfigVaules.IsDisableService) == "1";
@@ -78,17 +78,17 @@ namespace MibeRen.AD.Agent.Config
             LdapDB.CreateConfigTable();
             string serviceFilePath = Environment.GetEnvironmentVariable("ProgramFiles") + "\\MibeRen AD Agent\\MibeRen.ADUserMgmt.Service.exe";
             string hostname = CertifyAuthSettings.GetSubdomain(serverUrl);
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.HostName, Convert.ToString(hostname));
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ServerUrl, Convert.ToString(serverUrl));
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ApplicationId, Convert.ToString(appKey));
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ApplicationKey, Convert.ToString(secretKey));
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.DeviceId, Convert.ToString(DefaultDeviceId));
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ServiceUserName, Convert.ToString(serviceUserName));
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.HostName, hostname);
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ServerUrl, serverUrl);
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ApplicationId, appKey);
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ApplicationKey, secretKey);
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.DeviceId, DefaultDeviceId);
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ServiceUserName, serviceUserName);
             // The password is stored encrypted with a key built from the application ID, so
             // changing the ID without saving again makes the stored password unreadable when the
             // settings are next read.
-            string encrypServicePassword = GetEncryptedMessage(Convert.ToString(servicePassword), Convert.ToString(appKey));
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.servicePassword, Convert.ToString(encrypServicePassword));
+            string encrypServicePassword = GetEncryptedMessage(servicePassword, appKey);
+            LdapDB.InsertupdateConfig(Enums.ConfigVaules.servicePassword, encrypServicePassword);
             // Turns Debug logging on or off for every rule at once; ReconfigExistingLoggers is
             // needed so loggers that already exist pick up the change.
             if (enableDiagnostics > 0)

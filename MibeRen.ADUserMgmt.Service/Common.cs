@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using NLog;
-using System.Threading;
 using System.Reflection;
 using MibeRen.AD.Agent.Config;
 
@@ -325,12 +324,9 @@ namespace MibeRen.ADUserMgmt.Service
                 // calls do not share them.
                 request.Headers.Remove("Authorization");
 
-                // Send the HTTP request using the shared client instance
-                using var cts = new CancellationTokenSource();
-
-                // The token source is never cancelled, so the client's own timeout is the only
-                // limit on how long this waits.
-                using var response = await _httpClientPortal.SendAsync(request, cts.Token).ConfigureAwait(false);
+                // Send the HTTP request using the shared client instance; the client's own
+                // timeout is the only limit on how long this waits.
+                using var response = await _httpClientPortal.SendAsync(request).ConfigureAwait(false);
                 // Check if the response is successful
                 if (response.IsSuccessStatusCode)
                 {
@@ -395,8 +391,7 @@ namespace MibeRen.ADUserMgmt.Service
                 request.Headers.Remove("Authorization");
 
                 // Send the HTTP request using the shared client instance
-                using var cts = new CancellationTokenSource();
-                using var response = await _httpClientPortal.SendAsync(request, cts.Token).ConfigureAwait(false);
+                using var response = await _httpClientPortal.SendAsync(request).ConfigureAwait(false);
                 // Check if the response is successful
                 if (response.IsSuccessStatusCode)
                 {

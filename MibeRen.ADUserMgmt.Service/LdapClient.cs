@@ -366,30 +366,30 @@ namespace MibeRen.ADUserMgmt.Service
         /// <returns>True if enabled</returns>
         public bool IsAccountEnabled(string userName)
         {
-            bool? IsEnabled = false;
+            bool? isEnabled = false;
 
             UserPrincipal userDetail = UserPrincipal.FindByIdentity(_principalContext, userName);
             if (userDetail != null)
             {
-                IsEnabled = userDetail.Enabled;
+                isEnabled = userDetail.Enabled;
             }
 
             // A user that is not found, or one whose Enabled is null, is reported as not enabled.
-            return IsEnabled.GetValueOrDefault();
+            return isEnabled.GetValueOrDefault();
         }
     
         public bool IsAccountLockedInAD(string userName)
         {
-            bool? IsLocked = false;
+            bool isLocked = false;
 
             UserPrincipal userDetail = UserPrincipal.FindByIdentity(_principalContext, userName);
             if (userDetail != null)
             {
-                IsLocked=userDetail.IsAccountLockedOut();
+                isLocked = userDetail.IsAccountLockedOut();
             }
 
             // A user that is not found is reported as not locked.
-            return (bool)IsLocked;
+            return isLocked;
         }
 
         private static string GetFilter(IdentityType identityType, string userName)
@@ -1793,8 +1793,7 @@ namespace MibeRen.ADUserMgmt.Service
             searcher.PropertiesToLoad.Add("uSNChanged");
             searcher.PropertiesToLoad.Add("distinguishedName");
 
-            SearchResultCollection result = searcher.FindAll();
-            return result;
+            return searcher.FindAll();
         }
 
 
@@ -2267,7 +2266,7 @@ namespace MibeRen.ADUserMgmt.Service
                     {
                         var item = new WorkStation
                         {
-                            MachineName = userNames[0].ToString(),
+                            MachineName = userNames[0],
                             ExternalId = GetField(searchResult.Properties["objectguid"], GetGuid),
                         };
 
@@ -2428,10 +2427,7 @@ namespace MibeRen.ADUserMgmt.Service
                         }
                     }
 
-                    ADGroup checkItem = item.ADGroup;
-                    List<ADUserInfo> aDAzureUsers = newUserInfoLites;
-                    List<ADUserInfo> adUserInfo = removedUserInfoLites;
-                    LdapGroupUser ldapGroupUser = new LdapGroupUser(checkItem, aDAzureUsers, new List<ADUserInfo>(), adUserInfo);
+                    LdapGroupUser ldapGroupUser = new LdapGroupUser(item.ADGroup, newUserInfoLites, new List<ADUserInfo>(), removedUserInfoLites);
 
                     ldapGroupUsers.Add(ldapGroupUser);
                 }
@@ -2444,11 +2440,7 @@ namespace MibeRen.ADUserMgmt.Service
             // delete records if there is no data in ldap event or ad event
             if (ldapGroupUsers == null || ldapGroupUsers.Count == 0)
             {
-                ADGroup group = new ADGroup();
-                ADGroup checkItem = group;
-                List<ADUserInfo> aDAzureUsers = deletedAdUserInfo;
-                List<ADUserInfo> adUserInfo = new List<ADUserInfo>();
-                LdapGroupUser ldapGroupUser = new LdapGroupUser(checkItem, aDAzureUsers, new List<ADUserInfo>(), adUserInfo);
+                LdapGroupUser ldapGroupUser = new LdapGroupUser(new ADGroup(), deletedAdUserInfo, new List<ADUserInfo>(), new List<ADUserInfo>());
                 ldapGroupUsers.Add(ldapGroupUser);
             }
             return ldapGroupUsers;
@@ -2713,9 +2705,6 @@ namespace MibeRen.ADUserMgmt.Service
                         using var groupResults = searcherGroups.FindAll();
                         foreach (SearchResult groupResult in groupResults)
                         {
-                            // fgi is reset for every group, so the block below runs once for each
-                            // group found.
-                            int fgi = 0;
                             NestedGroupsInfo nestedGroupsInfo = new NestedGroupsInfo();
                             // A new visited set is made per group. GetNestedGroups adds the child
                             // groups at every depth.
@@ -2737,18 +2726,14 @@ namespace MibeRen.ADUserMgmt.Service
                                 }
                             }
 
-                            if (fgi == 0)
-                            {
-                                fgi = 1;
-                                ouResult = new WorkStationModel();
-                                string checkGroup = groupResult.Properties["name"][0].ToString();
-                                ouResult.ADGroups = new ADGroup(groupResult.Properties["name"][0].ToString(), 
-                                                                GetField(groupResult.Properties["objectguid"], GetGuid), 
-                                                                true, 
-                                                                parentOu,
-                                                                0);
-                                GetComputersByGroup(result, ouResult, checkGroup);
-                            }
+                            ouResult = new WorkStationModel();
+                            string checkGroup = groupResult.Properties["name"][0].ToString();
+                            ouResult.ADGroups = new ADGroup(groupResult.Properties["name"][0].ToString(), 
+                                                            GetField(groupResult.Properties["objectguid"], GetGuid), 
+                                                            true, 
+                                                            parentOu,
+                                                            0);
+                            GetComputersByGroup(result, ouResult, checkGroup);
                         }
                     }
 

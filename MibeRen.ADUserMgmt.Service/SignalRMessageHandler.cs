@@ -1077,16 +1077,13 @@ namespace MibeRen.ADUserMgmt.Service
                     {
                         enableFlag = true;
                     }
-                    // error is never filled, so the failure message carries no detail beyond the
-                    // fixed text.
-                    string error = string.Empty;
                     if (LdapClient.EnableAccount(request.UserName, enableFlag))
                     {
                         output = new EnableAccountResponse(1, (enableFlag ? "user enabled successfully" : "user disabled successfully"));
                     }
                     else
                     {
-                        output = new EnableAccountResponse(0, ((enableFlag ? "Unable to enable user" : "Unable to disable user") + error));
+                        output = new EnableAccountResponse(0, (enableFlag ? "Unable to enable user" : "Unable to disable user"));
                     }
                 }
                 else
@@ -1178,9 +1175,7 @@ namespace MibeRen.ADUserMgmt.Service
             PasswordExpiryRequest request = JsonSerializer.Deserialize<PasswordExpiryRequest>(strPasswordExpiry);
             
             SetPasswordExpiryResponse output;
-            bool passwordExpireNow = request.Now;
-            bool passwordNeverExpire = request.Never;
-            if (LdapClient.SetPasswordExpiry(request.UserName, passwordExpireNow, passwordNeverExpire))
+            if (LdapClient.SetPasswordExpiry(request.UserName, request.Now, request.Never))
             {
                 output = new SetPasswordExpiryResponse(1, "password expiry set successfully");
             }
@@ -1535,9 +1530,6 @@ namespace MibeRen.ADUserMgmt.Service
 
         static string DeletedGroupUserComputers(string request)
         {
-            // This response object is created and discarded; the value actually returned is
-            // assigned in each branch below.
-            new ResetPasswordResponse(0, "Failed to Deleted");
             string uniqueId = "";
             // The reset-password response type is reused because it has the same Code/Status shape
             // the hub expects.
@@ -1572,7 +1564,7 @@ namespace MibeRen.ADUserMgmt.Service
 
         private static string UpdateSyncStatus(string request)
         {
-            EnableDisableAgentResponse response = new EnableDisableAgentResponse() { Code = 0, Response = "Failed to response" };
+            EnableDisableAgentResponse response;
             // This handler has no try/catch, so malformed JSON or a database error propagates to
             // HandleCommand.
             BatchProcessStatus batchProcessStatus = JsonSerializer.Deserialize<BatchProcessStatus>(request);
