@@ -302,23 +302,23 @@ namespace MibeRen.AD.Agent.Config
             // Requests every manager right; creating a service needs at least
             // SC_MANAGER_CREATE_SERVICE, so without elevation the handle is zero and the create
             // call below fails.
-            IntPtr OpenSCMHndle = OpenSCManager(null, null, (uint)ScmAccess.SC_MANAGER_ALL_ACCESS);
+            IntPtr hmanager = OpenSCManager(null, null, (uint)ScmAccess.SC_MANAGER_ALL_ACCESS);
             // The binary path is wrapped in quotes because the path under Program Files contains
             // spaces; without them the service control manager would split the path at the first
             // space.
-            IntPtr service = CreateService(OpenSCMHndle, "AuthXADAgent", "MibeRen AD Agent", 0xF003F, (uint)ServiceType.SERVICE_WIN32_OWN_PROCESS, (uint)ServiceStart.SERVICE_AUTO_START, (uint)ServiceError.SERVICE_ERROR_NORMAL, "\"" + filePath + "\"", null, null, null, userName, password);
+            IntPtr service = CreateService(hmanager, "AuthXADAgent", "MibeRen AD Agent", 0xF003F, (uint)ServiceType.SERVICE_WIN32_OWN_PROCESS, (uint)ServiceStart.SERVICE_AUTO_START, (uint)ServiceError.SERVICE_ERROR_NORMAL, "\"" + filePath + "\"", null, null, null, userName, password);
             // A zero handle means creation failed; the manager handle is closed on both paths.
             if (service != IntPtr.Zero)
             {
                 logger.Debug("Created the service");
                 CloseServiceHandle(service);
-                CloseServiceHandle(OpenSCMHndle);
+                CloseServiceHandle(hmanager);
                 return true;
             }
             else
             {
                 logger.Error("Failed to create the service");
-                CloseServiceHandle(OpenSCMHndle);
+                CloseServiceHandle(hmanager);
                 return false;
             }
         }

@@ -42,15 +42,15 @@ namespace MibeRen.AD.Agent.Config
             {
                 logger.Trace("ReadConfig");
                 LdapDB.CreateConfigTable();
-                xServiceUserName.Text = LdapDB.GetConfig(Enums.ConfigVaules.ServiceUserName);
-                xServerUrl.Text = LdapDB.GetConfig(Enums.ConfigVaules.ServerUrl);
-                xAppKey.Text = LdapDB.GetConfig(Enums.ConfigVaules.ApplicationId);
-                xSecretKey.Text = LdapDB.GetConfig(Enums.ConfigVaules.ApplicationKey);
-                DefaultDeviceId = LdapDB.GetConfig(Enums.ConfigVaules.DeviceId);
-                string servicePwd = GetDecryptedMessage(LdapDB.GetConfig(Enums.ConfigVaules.servicePassword), xAppKey.Text);
+                xServiceUserName.Text = LdapDB.GetConfig(Enums.ConfigValues.ServiceUserName);
+                xServerUrl.Text = LdapDB.GetConfig(Enums.ConfigValues.ServerUrl);
+                xAppKey.Text = LdapDB.GetConfig(Enums.ConfigValues.ApplicationId);
+                xSecretKey.Text = LdapDB.GetConfig(Enums.ConfigValues.ApplicationKey);
+                DefaultDeviceId = LdapDB.GetConfig(Enums.ConfigValues.DeviceId);
+                string servicePwd = GetDecryptedMessage(LdapDB.GetConfig(Enums.ConfigValues.ServicePassword), xAppKey.Text);
                 this.xServicePassword.Password = servicePwd;
-                xEnableDiagnostics.IsChecked = LdapDB.GetConfig(Enums.ConfigVaules.IsDebugEnabled) == "1";
-                xDisableservice.IsChecked = LdapDB.GetConfig(Enums.ConfigVaules.IsDisableService) == "1";
+                xEnableDiagnostics.IsChecked = LdapDB.GetConfig(Enums.ConfigValues.IsDebugEnabled) == "1";
+                xDisableservice.IsChecked = LdapDB.GetConfig(Enums.ConfigValues.IsDisableService) == "1";
             }
             catch (Exception ex)
             {
@@ -78,17 +78,17 @@ namespace MibeRen.AD.Agent.Config
             LdapDB.CreateConfigTable();
             string serviceFilePath = Environment.GetEnvironmentVariable("ProgramFiles") + "\\MibeRen AD Agent\\MibeRen.ADUserMgmt.Service.exe";
             string hostname = CertifyAuthSettings.GetSubdomain(serverUrl);
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.HostName, hostname);
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ServerUrl, serverUrl);
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ApplicationId, appKey);
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ApplicationKey, secretKey);
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.DeviceId, DefaultDeviceId);
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.ServiceUserName, serviceUserName);
+            LdapDB.InsertupdateConfig(Enums.ConfigValues.HostName, hostname);
+            LdapDB.InsertupdateConfig(Enums.ConfigValues.ServerUrl, serverUrl);
+            LdapDB.InsertupdateConfig(Enums.ConfigValues.ApplicationId, appKey);
+            LdapDB.InsertupdateConfig(Enums.ConfigValues.ApplicationKey, secretKey);
+            LdapDB.InsertupdateConfig(Enums.ConfigValues.DeviceId, DefaultDeviceId);
+            LdapDB.InsertupdateConfig(Enums.ConfigValues.ServiceUserName, serviceUserName);
             // The password is stored encrypted with a key built from the application ID, so
             // changing the ID without saving again makes the stored password unreadable when the
             // settings are next read.
-            string encrypServicePassword = GetEncryptedMessage(servicePassword, appKey);
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.servicePassword, encrypServicePassword);
+            string encryptedServicePassword = GetEncryptedMessage(servicePassword, appKey);
+            LdapDB.InsertupdateConfig(Enums.ConfigValues.ServicePassword, encryptedServicePassword);
             // Turns Debug logging on or off for every rule at once; ReconfigExistingLoggers is
             // needed so loggers that already exist pick up the change.
             if (enableDiagnostics > 0)
@@ -126,8 +126,8 @@ namespace MibeRen.AD.Agent.Config
                         await Task.Delay(5000).ConfigureAwait(false);
 
                         logger.Debug("Started service successfully");
-                        LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDisableService, Convert.ToString(disableservice));
-                        LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDebugEnabled, Convert.ToString(enableDiagnostics));
+                        LdapDB.InsertupdateConfig(Enums.ConfigValues.IsDisableService, Convert.ToString(disableservice));
+                        LdapDB.InsertupdateConfig(Enums.ConfigValues.IsDebugEnabled, Convert.ToString(enableDiagnostics));
                         return true;
                     }
                     else
@@ -171,12 +171,12 @@ namespace MibeRen.AD.Agent.Config
 
                 // The two flags are stored as "0" or "1" on both paths, which is the form
                 // ReadConfig compares against.
-                LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDisableService, Convert.ToString(disableservice));
-                LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDebugEnabled, Convert.ToString(enableDiagnostics));
+                LdapDB.InsertupdateConfig(Enums.ConfigValues.IsDisableService, Convert.ToString(disableservice));
+                LdapDB.InsertupdateConfig(Enums.ConfigValues.IsDebugEnabled, Convert.ToString(enableDiagnostics));
                 return configured && started;
             }
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDisableService, Convert.ToString(disableservice));
-            LdapDB.InsertupdateConfig(Enums.ConfigVaules.IsDebugEnabled, Convert.ToString(enableDiagnostics));
+            LdapDB.InsertupdateConfig(Enums.ConfigValues.IsDisableService, Convert.ToString(disableservice));
+            LdapDB.InsertupdateConfig(Enums.ConfigValues.IsDebugEnabled, Convert.ToString(enableDiagnostics));
             return false;
         }
         private async void SaveButton_ClickAsync(object sender, RoutedEventArgs e)
@@ -203,7 +203,7 @@ namespace MibeRen.AD.Agent.Config
                 await Task.Delay(100).ConfigureAwait(false);
                 // The host name saved before this run is read first so that, after a successful
                 // save, a change of server can be detected by comparing it with the new one.
-                string dbHostName = LdapDB.GetConfig(Enums.ConfigVaules.HostName).ToLower();
+                string dbHostName = LdapDB.GetConfig(Enums.ConfigValues.HostName).ToLower();
                 if (await ConfigureADService(serviceUserName, servicePassword).ConfigureAwait(false))
                 {
                     if (await CertifyAuthSettings.SendSaveLdapDirToServer(applicationKey, secretKey, serverUrl, ldapSignalStatus, isDebugEnabled).ConfigureAwait(false))
@@ -316,19 +316,19 @@ namespace MibeRen.AD.Agent.Config
             config.Save(ConfigurationSaveMode.Modified);
             Console.WriteLine("Updated '" + key + "' to '" + value + "' in: " + configPath);
         }
-        private static string GetEncryptedMessage(string response, string correlationId)
+        private static string GetEncryptedMessage(string message, string applicationId)
         {
-            Crypto cryptoString = new Crypto();
+            Crypto crypto = new Crypto();
             // The key is the machine's unique ID followed by the application ID, so encryption and
             // decryption must use the same application ID on the same machine.
-            var sharedSecret = Config.GetUniqueId() + correlationId;
-            return cryptoString.Encrypt(response, sharedSecret);
+            var sharedSecret = Config.GetUniqueId() + applicationId;
+            return crypto.Encrypt(message, sharedSecret);
         }
-        private static string GetDecryptedMessage(string response, string correlationId)
+        private static string GetDecryptedMessage(string message, string applicationId)
         {
-            Crypto cryptoString = new Crypto();
-            var sharedSecret = Config.GetUniqueId() + correlationId;
-            return cryptoString.Decrypt(response, sharedSecret);
+            Crypto crypto = new Crypto();
+            var sharedSecret = Config.GetUniqueId() + applicationId;
+            return crypto.Decrypt(message, sharedSecret);
         }
     }
 }

@@ -117,8 +117,8 @@ namespace MibeRen.ADUserMgmt.Service
                     };
 
                     // Serialize the batch and send it
-                    var botResString = System.Text.Json.JsonSerializer.Serialize(batchResult);
-                    if ((await APIRequest(HttpMethod.Post, botResString, Enums.ApiUrls.LdapWorkStation).ConfigureAwait(false)).ResponseCode != 1)
+                    var batchJson = System.Text.Json.JsonSerializer.Serialize(batchResult);
+                    if ((await APIRequest(HttpMethod.Post, batchJson, Enums.ApiUrls.LdapWorkStation).ConfigureAwait(false)).ResponseCode != 1)
                     {
                         _logger.Error("SendWorkstationApiResponse APIRequest failed for batch starting at uniqueid: {0}", genericRequest.UniqueId);
                         AttachBatchProcessStatusId(batchResult);
@@ -169,8 +169,8 @@ namespace MibeRen.ADUserMgmt.Service
                     };
 
                     // Serialize the batch and send it
-                    var botResString = System.Text.Json.JsonSerializer.Serialize(batchResult);
-                    if ((await APIRequest(HttpMethod.Post, botResString, Enums.ApiUrls.LdapWorkStation).ConfigureAwait(false)).ResponseCode != 1)
+                    var batchJson = System.Text.Json.JsonSerializer.Serialize(batchResult);
+                    if ((await APIRequest(HttpMethod.Post, batchJson, Enums.ApiUrls.LdapWorkStation).ConfigureAwait(false)).ResponseCode != 1)
                     {
                         _logger.Error("SendWorkstationApiResponse APIRequest failed for batch starting at uniqueid: {0}", genericRequest.UniqueId);
                         AttachBatchProcessStatusId(batchResult);
@@ -220,8 +220,8 @@ namespace MibeRen.ADUserMgmt.Service
                     };
 
                     // Serialize the batch and send it
-                    var botResString = System.Text.Json.JsonSerializer.Serialize(batchResult);
-                    if ((await APIRequest(HttpMethod.Post, botResString, Enums.ApiUrls.LdapWorkStation).ConfigureAwait(false)).ResponseCode != 1)
+                    var batchJson = System.Text.Json.JsonSerializer.Serialize(batchResult);
+                    if ((await APIRequest(HttpMethod.Post, batchJson, Enums.ApiUrls.LdapWorkStation).ConfigureAwait(false)).ResponseCode != 1)
                     {
                         _logger.Error("SendWorkstationApiResponse APIRequest failed for batch starting at uniqueid: {0}", genericRequest.UniqueId);
                         AttachBatchProcessStatusId(batchResult);
@@ -294,7 +294,7 @@ namespace MibeRen.ADUserMgmt.Service
         {
             // The response code starts at 0 and becomes 1 only on a 2xx status. Callers treat
             // anything other than 1 as a failure, including exceptions.
-            CommonApiResponse apiRequest = new CommonApiResponse
+            CommonApiResponse apiResponse = new CommonApiResponse
             {
                 ResponseCode = 0 // Default to fail/In-Progress status
 
@@ -307,7 +307,7 @@ namespace MibeRen.ADUserMgmt.Service
                 // Slashes are trimmed on both sides so exactly one joins the base and the path.
                 // For example, a base ending in "/" and the action "ADJobs/AddLdapUsers" give
                 // "base/ADJobs/AddLdapUsers". SendApiResponse joins them with no trimming.
-                var requestUri = $"{LdapDB.GetConfig(Enums.ConfigVaules.ServerUrl).TrimEnd('/')}/{actionUrl.TrimStart('/')}";
+                var requestUri = $"{LdapDB.GetConfig(Enums.ConfigValues.ServerUrl).TrimEnd('/')}/{actionUrl.TrimStart('/')}";
                 _logger.Debug("URL: {0}", requestUri);
                 // At Debug level the whole request body, with user and workstation data, is
                 // written to the log.
@@ -315,11 +315,11 @@ namespace MibeRen.ADUserMgmt.Service
                 var request = new HttpRequestMessage(httpMethod, requestUri) { Content = httpContent };
 
                 // Add custom headers for the HTTP request
-                request.Headers.Add("ApplicationId", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationId));
+                request.Headers.Add("ApplicationId", LdapDB.GetConfig(Enums.ConfigValues.ApplicationId));
                 // These values are read from configuration on every call. A change in the database
                 // takes effect on the next request without a restart.
-                request.Headers.Add("ApplicationKey", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationKey));
-                request.Headers.Add("CompanyHostName", LdapDB.GetConfig(Enums.ConfigVaules.HostName));
+                request.Headers.Add("ApplicationKey", LdapDB.GetConfig(Enums.ConfigValues.ApplicationKey));
+                request.Headers.Add("CompanyHostName", LdapDB.GetConfig(Enums.ConfigValues.HostName));
                 // Headers are set on each request rather than on the shared client, so concurrent
                 // calls do not share them.
                 request.Headers.Remove("Authorization");
@@ -331,7 +331,7 @@ namespace MibeRen.ADUserMgmt.Service
                 if (response.IsSuccessStatusCode)
                 {
                     _logger.Debug("APIRequest: API request is Success...");
-                    apiRequest.ResponseCode = 1;
+                    apiResponse.ResponseCode = 1;
                 }
                 else
                 {
@@ -342,12 +342,12 @@ namespace MibeRen.ADUserMgmt.Service
             {
                 // Handle any exceptions that occur during the request
                 _logger.Error(ex, "APIRequest Exception");
-                apiRequest.ResponseCode = 0;
+                apiResponse.ResponseCode = 0;
                 // The full exception text is kept for the caller, while the status code of a
                 // non-2xx reply is only logged.
-                apiRequest.ResponseText = ex.ToString();
+                apiResponse.ResponseText = ex.ToString();
             }
-            return apiRequest; // Return the final apiRequest object with response details
+            return apiResponse; // Return the final apiResponse object with response details
         }
 
         /// <summary>
@@ -360,7 +360,7 @@ namespace MibeRen.ADUserMgmt.Service
         /// <returns>The API response that reached the server.</returns>
         public async Task<CommonApiResponse> SendApiResponse(string sendMessageRequest, string uniqueId, string actionUrl, int syncStatus)
         {
-            CommonApiResponse apiRequest = new CommonApiResponse
+            CommonApiResponse apiResponse = new CommonApiResponse
             {
                 ResponseCode = 0 // Default to fail/In-Progress status
 
@@ -376,18 +376,18 @@ namespace MibeRen.ADUserMgmt.Service
                 var httpContent = new StringContent(System.Text.Json.JsonSerializer.Serialize(apiResponseModel), System.Text.Encoding.UTF8, "application/json");
 
                 // Construct the full URL using the server URL from the configuration
-                var URL = LdapDB.GetConfig(Enums.ConfigVaules.ServerUrl) + actionUrl;
-                _logger.Trace("URL:{0}", URL);
+                var url = LdapDB.GetConfig(Enums.ConfigValues.ServerUrl) + actionUrl;
+                _logger.Trace("URL:{0}", url);
                 _logger.Trace("{0}", System.Text.Json.JsonSerializer.Serialize(apiResponseModel));
                 // Create an HTTP POST request with the URL and set the content and headers
 
-                var request = new HttpRequestMessage(HttpMethod.Post, URL)
+                var request = new HttpRequestMessage(HttpMethod.Post, url)
                 {
                     Content = httpContent
                 };
-                request.Headers.Add("ApplicationId", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationId));
-                request.Headers.Add("ApplicationKey", LdapDB.GetConfig(Enums.ConfigVaules.ApplicationKey));
-                request.Headers.Add("CompanyHostName", LdapDB.GetConfig(Enums.ConfigVaules.HostName));
+                request.Headers.Add("ApplicationId", LdapDB.GetConfig(Enums.ConfigValues.ApplicationId));
+                request.Headers.Add("ApplicationKey", LdapDB.GetConfig(Enums.ConfigValues.ApplicationKey));
+                request.Headers.Add("CompanyHostName", LdapDB.GetConfig(Enums.ConfigValues.HostName));
                 request.Headers.Remove("Authorization");
 
                 // Send the HTTP request using the shared client instance
@@ -395,26 +395,26 @@ namespace MibeRen.ADUserMgmt.Service
                 // Check if the response is successful
                 if (response.IsSuccessStatusCode)
                 {
-                    string responeData = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    _logger.Trace("APIRequest: API request is Success. Response:{0}", responeData);
-                    apiRequest.ResponseCode = 1;
+                    string responseData = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    _logger.Trace("APIRequest: API request is Success. Response:{0}", responseData);
+                    apiResponse.ResponseCode = 1;
                 }
                 else
                 {
                     // If the request fails, log the status code
-                    string responeData = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    _logger.Error("APIRequest : status code is :{0} Response:{1}", response.StatusCode, responeData);
+                    string responseData = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    _logger.Error("APIRequest : status code is :{0} Response:{1}", response.StatusCode, responseData);
                 }
             }
             catch (Exception ex)
             {
                 // Handle any exceptions that occur during the request
-                apiRequest.ResponseCode = 0;
+                apiResponse.ResponseCode = 0;
                 // Unlike APIRequest, an exception here is not logged. The caller only sees it
                 // through ResponseText.
-                apiRequest.ResponseText = ex.ToString();
+                apiResponse.ResponseText = ex.ToString();
             }
-            return apiRequest; // Return the final apiRequest object with response details
+            return apiResponse; // Return the final apiResponse object with response details
         }
 
         /// <summary>

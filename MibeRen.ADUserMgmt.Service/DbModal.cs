@@ -106,7 +106,7 @@ namespace MibeRen.ADUserMgmt.Service
         /// These are flag keys used to look up the stored max USN for each kind of deleted object.
         /// Changing a value stops any stored entry under the old key from being found.
         /// </summary>
-        public const string DeleteWorkStaionMaxUSN = "DeletedWorkstation";
+        public const string DeleteWorkStationMaxUSN = "DeletedWorkstation";
         public const string DeleteUserInfoMaxUSN = "DeletedUser";
         public const string DeleteGroupMaxUSN = "DeleteGroup";
         public const string DeleteOuMaxUSN = "DeleteOU";
@@ -145,7 +145,7 @@ namespace MibeRen.ADUserMgmt.Service
         /// <summary>
         /// The values are the keys for configuration lookups.
         /// </summary>
-        public static class ConfigVaules
+        public static class ConfigValues
         {
             public const string ServerUrl = "ServerUrl";
             public const string ApplicationId = "ApplicationId";
@@ -156,7 +156,7 @@ namespace MibeRen.ADUserMgmt.Service
             public const string DeviceId = "DeviceId";
             public const string HostName = "HostName";
             public const string ServiceUserName = "serviceUserName";
-            public const string servicePassword = "servicePassword";
+            public const string ServicePassword = "servicePassword";
             public const string IsDisableService = "IsDisableService";
             public const string IsDebugEnabled = "IsDebugEnabled";
         }

@@ -248,20 +248,20 @@ namespace MibeRen.ADUserMgmt.Service
         {
             try
             {
-                string userName = string.Empty;
+                string mobileNumber = string.Empty;
                 // Get the underlying DirectoryEntry object
                 using (var userEntry = userPrincipal.GetUnderlyingObject() as DirectoryEntry)
                 {
                     if (userEntry != null)
                     {
                         // Specify the attribute name you want to retrieve
-                        userName = userEntry.Properties["mobile"].Value as string;
+                        mobileNumber = userEntry.Properties["mobile"].Value as string;
                     }
                 }
 
                 // A null mobile value comes back as null, not as an empty string. Only an
                 // exception gives an empty string.
-                return userName;
+                return mobileNumber;
             }
             catch
             {
@@ -300,14 +300,14 @@ namespace MibeRen.ADUserMgmt.Service
                         // GetExtensionAttribute runs a separate directory search by UPN for every
                         // attribute it is asked for. Each member here therefore costs several
                         // round trips, plus the USN lookup below.
-                        string checkUsercount = GetExtensionAttribute(userPrincipal, "userAccountControl");
+                        string userAccountControlText = GetExtensionAttribute(userPrincipal, "userAccountControl");
                         int userAccountControl = 0;
-                        if (!string.IsNullOrEmpty(checkUsercount))
+                        if (!string.IsNullOrEmpty(userAccountControlText))
                         {
-                            if (!int.TryParse(checkUsercount, out userAccountControl))
+                            if (!int.TryParse(userAccountControlText, out userAccountControl))
                             {
                                 _logger.Warn("Invalid userAccountControl value '{0}' for user '{1}' in group '{2}'",
-                                             checkUsercount, userPrincipal.SamAccountName, groupName);
+                                             userAccountControlText, userPrincipal.SamAccountName, groupName);
                                 userAccountControl = 0;
                             }
                         }
@@ -321,7 +321,7 @@ namespace MibeRen.ADUserMgmt.Service
                         // 0, so such users are reported as enabled.
                         bool userIsDisabled = (userAccountControl & 2) == 2;
 
-                        string mobileNumber = GetExtensionAttribute(userPrincipal, "extensionAttribute4");
+                        string extensionAttribute4 = GetExtensionAttribute(userPrincipal, "extensionAttribute4");
 
                         // Each member triggers a further search for its uSNChanged by
                         // sAMAccountName.
@@ -340,7 +340,7 @@ namespace MibeRen.ADUserMgmt.Service
                                                         userPrincipal.EmailAddress,
                                                         Convert.ToString(userPrincipal.Guid),
                                                         GetMobileNumber(userPrincipal),
-                                                        mobileNumber,
+                                                        extensionAttribute4,
                                                         !userIsDisabled,
                                                         GetExtensionAttribute(userPrincipal, "otherMobile"),
                                                         userPrincipal.EmployeeId,
@@ -766,9 +766,9 @@ namespace MibeRen.ADUserMgmt.Service
 
                 foreach (SearchResult searchResult in searchResults)
                 {
-                    string ouName = GetField(searchResult.Properties["name"], GetString);
+                    string groupName = GetField(searchResult.Properties["name"], GetString);
                     string guid = GetField(searchResult.Properties["objectguid"], GetGuid);
-                    groupList.Add(new GroupData(ouName, guid));
+                    groupList.Add(new GroupData(groupName, guid));
                 }
             }
             return groupList;
@@ -788,9 +788,9 @@ namespace MibeRen.ADUserMgmt.Service
 
                 foreach (SearchResult searchResult in searchResults)
                 {
-                    string ouName = GetField(searchResult.Properties["name"], GetString);
+                    string groupName = GetField(searchResult.Properties["name"], GetString);
                     string guid = GetField(searchResult.Properties["objectguid"], GetGuid);
-                    GroupData data = new GroupData(ouName, guid);
+                    GroupData data = new GroupData(groupName, guid);
                     groupList.Add(data);
                 }
             }
@@ -1144,12 +1144,12 @@ namespace MibeRen.ADUserMgmt.Service
         }
 
         /// <summary>
-        /// GetUsersByGroup retrieves the user data based on provided group name and returns the user list
+        /// GetGroupsByOU retrieves the groups of the provided OU and returns the group list
         /// </summary>
-        /// <param name="groupName">GroupName parameter is the group name of the user is belonged to</param>
-        /// <param name="userList">List of UserInfo is an object and passed as reference type to retrieve user data along with group name</param>
+        /// <param name="ou">The OU, by name or GUID, whose groups are listed</param>
+        /// <param name="groupList">List of GroupInfo, passed as reference type to retrieve the group data along with the OU</param>
         /// <returns>bool value stating the success status</returns>
-        public bool GetGroupsByOU(String ou, long usn, ref List<GroupInfo> userList)
+        public bool GetGroupsByOU(String ou, long usn, ref List<GroupInfo> groupList)
         {
             using (var ouDirectoryEntry = new DirectoryEntry(GetAdsPath(ou, _categoryOrganizationalUnit)))
             {
@@ -1185,7 +1185,7 @@ namespace MibeRen.ADUserMgmt.Service
                         GetField(searchResult.Properties["objectguid"], GetGuid),
                         Convert.ToInt64(GetField(searchResult.Properties["uSNChanged"], GetString))
                         );
-                    userList.Add(item);
+                    groupList.Add(item);
                 }
                 // Close is followed by Dispose at the end of the using block, and both are
                 // harmless together.
@@ -1216,11 +1216,11 @@ namespace MibeRen.ADUserMgmt.Service
                 using var searchResults = searcher.FindAll();
                 foreach (SearchResult searchResult in searchResults)
                 {
-                    string ouName = GetField(searchResult.Properties["name"], GetString);
+                    string groupName = GetField(searchResult.Properties["name"], GetString);
                     // As in GetOUsByOU, a group named like the requested OU is skipped.
-                    if (ouName != ou)//avoid the requested ouname from getting added to the new structure
+                    if (groupName != ou)//avoid the requested ouname from getting added to the new structure
                     {
-                        ldapGroupUsers.AddRange(GetGroupsByGroup(ouName, ou, usn));
+                        ldapGroupUsers.AddRange(GetGroupsByGroup(groupName, ou, usn));
                     }
                 }
             }
@@ -1373,7 +1373,7 @@ namespace MibeRen.ADUserMgmt.Service
 
                     foreach (SearchResult searchResult in searchResults)
                     {
-                        foreach (var container1 in searchResult.Properties["cn"]) containerList.Add(container1.ToString() ?? string.Empty);
+                        foreach (var cn in searchResult.Properties["cn"]) containerList.Add(cn.ToString() ?? string.Empty);
                     }
                 }
                 container.Close();
@@ -1440,11 +1440,11 @@ namespace MibeRen.ADUserMgmt.Service
             var containerList = new List<ContainerInfo>();
             string adsPath = "DC=" + Domain.GetCurrentDomain().Name.Replace(".", ",DC=");
             adsPath = "LDAP://CN=" + name + "," + adsPath;
-            using (var container1 = new DirectoryEntry(adsPath))
+            using (var container = new DirectoryEntry(adsPath))
             {
-                var searcher = new DirectorySearcher(container1)
+                var searcher = new DirectorySearcher(container)
                 {
-                    SearchRoot = container1,
+                    SearchRoot = container,
                     Filter = "(&(objectCategory=computer))",
                     PageSize = PageSize
                 };
@@ -1490,11 +1490,11 @@ namespace MibeRen.ADUserMgmt.Service
             var containerList = new List<ContainerInfo>();
             string adsPath = "DC=" + Domain.GetCurrentDomain().Name.Replace(".", ",DC=");
             adsPath = "LDAP://CN=" + name + "," + adsPath;
-            using (var container2 = new DirectoryEntry(adsPath))
+            using (var container = new DirectoryEntry(adsPath))
             {
-                var searcher = new DirectorySearcher(container2)
+                var searcher = new DirectorySearcher(container)
                 {
-                    SearchRoot = container2,
+                    SearchRoot = container,
                     Filter = "(&(objectCategory=user))",
                     PageSize = PageSize
                 };
@@ -1683,10 +1683,10 @@ namespace MibeRen.ADUserMgmt.Service
                     }
                 }
 
-                var filteredClause = new List<WorkStation>();
+                var workStations = new List<WorkStation>();
                 if (tempComputers.Count > 0)
                 {
-                    filteredClause = tempComputers.Select(item => new WorkStation
+                    workStations = tempComputers.Select(item => new WorkStation
                     {
                         GroupIdentifier = groupName,
                         MachineName = item.Name,
@@ -1701,14 +1701,14 @@ namespace MibeRen.ADUserMgmt.Service
                     // removals for it.
                     WorkStation workStation = new WorkStation();
                     workStation.GroupIdentifier = groupName;
-                    filteredClause.Add(workStation);
+                    workStations.Add(workStation);
                 }
 
                 // First Process the deleted workstation because if the deleted workstaion is reregistered we will have a siutation when the item will have to be deleted but we get back a success from the database call.
                 if (usn > 0)
                 {
                     //to sync the deleted Workstation
-                    long maxUsnComputer = LdapDB.GetMaxUSN(Flags.DeleteWorkStaionMaxUSN);
+                    long maxUsnComputer = LdapDB.GetMaxUSN(Flags.DeleteWorkStationMaxUSN);
 
                     // Deleted workstations are synced before the current members. A machine that
                     // was deleted and then registered again must be marked disabled first, so that
@@ -1723,7 +1723,7 @@ namespace MibeRen.ADUserMgmt.Service
 
                 // The sync returns the machines that are new relative to the store and the ones
                 // that were dropped. Only those are sent on, not the full member list.
-                SyncWorkStations syncResult = LdapDB.SyncWorkStations(filteredClause);// first update the worksation table
+                SyncWorkStations syncResult = LdapDB.SyncWorkStations(workStations);// first update the worksation table
 
                 if (syncResult != null && syncResult.NewMachineNames != null)
                 {
@@ -1972,15 +1972,15 @@ namespace MibeRen.ADUserMgmt.Service
 
         private static List<string> GetComputerGroups(PropertyCollection entry, string key)
         {
-            var checkValue = new List<string>();
+            var groups = new List<string>();
             string value = String.Empty;
             foreach (object o in entry[key])
             {
                 value = o.ToString();
                 // Each memberOf DN becomes just its CN. For example, "CN=Lab,OU=G" becomes "Lab".
-                checkValue.Add(GetCommonName(value));
+                groups.Add(GetCommonName(value));
             }
-            return checkValue;
+            return groups;
         }
 
         public string GetAdsPath(string objectName, string objectCategory)
@@ -2061,7 +2061,7 @@ namespace MibeRen.ADUserMgmt.Service
                 {
                     // Each name value of a deleted OU is added as it is, including the DEL suffix
                     // that tombstone names carry.
-                    foreach (var directoryVariable in searchResult.Properties["name"]) deletedOus.Add(directoryVariable.ToString() ?? string.Empty);
+                    foreach (var name in searchResult.Properties["name"]) deletedOus.Add(name.ToString() ?? string.Empty);
                 }
             }
             return deletedOus;
@@ -2098,7 +2098,7 @@ namespace MibeRen.ADUserMgmt.Service
                     {
                         // Each cn value of a deleted group is added as it is, including the DEL
                         // suffix.
-                        foreach (var directoryVariable in searchResult.Properties["cn"]) groupList.Add(directoryVariable.ToString() ?? string.Empty);
+                        foreach (var cn in searchResult.Properties["cn"]) groupList.Add(cn.ToString() ?? string.Empty);
                     }
                 }
             }
@@ -2136,7 +2136,7 @@ namespace MibeRen.ADUserMgmt.Service
                 _logger.Debug("GetDeletedUsers started");
                 if (_directoryEntry != null)
                 {
-                    var deleteduser = new DirectorySearcher(_directoryEntry)
+                    var searcher = new DirectorySearcher(_directoryEntry)
                     {
                         SearchRoot = _directoryEntry,
                         Filter = "(&(isDeleted=TRUE)(objectClass=user))",
@@ -2145,19 +2145,19 @@ namespace MibeRen.ADUserMgmt.Service
                     };
                     if (usn != 0)
                     {
-                        deleteduser.Filter = "(&(isDeleted=TRUE)(objectClass=user)(uSNChanged>=" + usn + "))";
+                        searcher.Filter = "(&(isDeleted=TRUE)(objectClass=user)(uSNChanged>=" + usn + "))";
                     }
 
-                    using (var searchResults = deleteduser.FindAll())
+                    using (var searchResults = searcher.FindAll())
                     {
                         foreach (SearchResult searchResult in searchResults)
                         {
                             // This tracks the largest uSNChanged in the result set. The order of
                             // results does not matter, because every row is compared.
-                            long maxuSNChanged = Convert.ToInt64(searchResult.Properties["uSNChanged"][0]);
-                            if (maxuSNChanged > maxUsn)
+                            long usnChanged = Convert.ToInt64(searchResult.Properties["uSNChanged"][0]);
+                            if (usnChanged > maxUsn)
                             {
-                                maxUsn = maxuSNChanged;
+                                maxUsn = usnChanged;
                             }
                             string otherMobileString = GetField(searchResult.Properties["otherMobile"], GetString);
                             if (!string.IsNullOrEmpty(otherMobileString))
@@ -2221,17 +2221,17 @@ namespace MibeRen.ADUserMgmt.Service
         /// <param name="usn"></param>
         public List<WorkStation> GetDeletedComputers(long usn = 0)
         {
-            long maxuSNChanged = 0;
+            long maxUsn = 0;
             if (usn > 0)
             {
                 // As in GetDeletedUsers, the stored highest USN is moved on by one so the >=
                 // filter skips the computer already recorded. For example, 7000 becomes 7001.
                 usn = usn + 1;
             }
-            List<WorkStation> deletedAdUserInfo = new List<WorkStation>();
+            List<WorkStation> deletedComputers = new List<WorkStation>();
             if (_directoryEntry != null)
             {
-                var deleteduser = new DirectorySearcher(_directoryEntry)
+                var searcher = new DirectorySearcher(_directoryEntry)
                 {
                     SearchRoot = _directoryEntry,
                     Filter = "(&(isDeleted=TRUE)(objectClass=computer))",
@@ -2240,50 +2240,50 @@ namespace MibeRen.ADUserMgmt.Service
                 };
                 if (usn != 0)
                 {
-                    deleteduser.Filter = "(&(isDeleted=TRUE)(objectClass=computer)(uSNChanged>=" + usn + "))";
+                    searcher.Filter = "(&(isDeleted=TRUE)(objectClass=computer)(uSNChanged>=" + usn + "))";
                 }
 
-                deleteduser.PropertiesToLoad.Add("name");
-                deleteduser.PropertiesToLoad.Add("objectGUID");
-                deleteduser.PropertiesToLoad.Add("uSNChanged");
-                using var searchResults = deleteduser.FindAll();
+                searcher.PropertiesToLoad.Add("name");
+                searcher.PropertiesToLoad.Add("objectGUID");
+                searcher.PropertiesToLoad.Add("uSNChanged");
+                using var searchResults = searcher.FindAll();
 
                 foreach (SearchResult searchResult in searchResults)
                 {
                     // A deleted object's name carries the original name, then a line break and a
                     // DEL marker. Splitting on '\n' and taking the first part gives back the name
                     // the object had before deletion.
-                    string[] userNames = GetField(searchResult.Properties["name"], GetString).Split('\n');
-                    long maxUsn= Convert.ToInt64(searchResult.Properties["uSNChanged"][0]);
-                    if (maxUsn > maxuSNChanged)
+                    string[] names = GetField(searchResult.Properties["name"], GetString).Split('\n');
+                    long usnChanged = Convert.ToInt64(searchResult.Properties["uSNChanged"][0]);
+                    if (usnChanged > maxUsn)
                     {
-                        maxuSNChanged = maxUsn;
+                        maxUsn = usnChanged;
                     }
 
                     // Tombstones with an empty name are skipped, so they are never passed on as
                     // deleted workstations.
-                    if (userNames.Length > 0 && !string.IsNullOrEmpty(userNames[0]))
+                    if (names.Length > 0 && !string.IsNullOrEmpty(names[0]))
                     {
                         var item = new WorkStation
                         {
-                            MachineName = userNames[0],
+                            MachineName = names[0],
                             ExternalId = GetField(searchResult.Properties["objectguid"], GetGuid),
                         };
 
-                        deletedAdUserInfo.Add(item);
+                        deletedComputers.Add(item);
                     }
                 }
 
                 // The new high-water mark is written only when at least one deleted computer was
                 // found. An empty result leaves the stored value untouched, so the next run
                 // searches from the same point.
-                if(maxuSNChanged > 0)
+                if(maxUsn > 0)
                 {
-                    LdapDB.InsertupdateMetaMaxUSN(Flags.DeleteWorkStaionMaxUSN, maxuSNChanged);
+                    LdapDB.InsertupdateMetaMaxUSN(Flags.DeleteWorkStationMaxUSN, maxUsn);
                 }
             }
 
-            return deletedAdUserInfo;
+            return deletedComputers;
         }
 
         private static string GetCNValue(string dn)
@@ -2376,38 +2376,38 @@ namespace MibeRen.ADUserMgmt.Service
                         if (syncUserInfo.NewUserInfoLite != null)
                         {
 
-                            foreach (var item1 in syncUserInfo.NewUserInfoLite)
+                            foreach (var newUser in syncUserInfo.NewUserInfoLite)
                             {
                                 // A new user is matched back to its full record by Id. If no Id
                                 // matches, null is added.
-                                newUserInfoLites.Add(item.ADAzureUsers.FirstOrDefault(e => e.Id == item1.ExternalId));
+                                newUserInfoLites.Add(item.ADAzureUsers.FirstOrDefault(e => e.Id == newUser.ExternalId));
                             }
 
                         }
                         if (syncUserInfo.RemovedUserInfoLite != null)
                         {
-                            foreach (var item1 in syncUserInfo.RemovedUserInfoLite)
+                            foreach (var removedUser in syncUserInfo.RemovedUserInfoLite)
                             {
                                 // Users the store reports as removed are rebuilt as disabled
                                 // entries and added to the same list as the new ones. The removed
                                 // list passed on below stays empty.
                                 var userInfo = new ADUserInfo(
-                                    item1.CommonName,
-                                    item1.onPremisesSamAccountName,
+                                    removedUser.CommonName,
+                                    removedUser.onPremisesSamAccountName,
                                     Environment.UserDomainName,
-                                    item1.UserPrincipalName,
-                                    item1.DisplayName,
-                                    item1.GivenName,
-                                    item1.Surname,
-                                    item1.Sid,
-                                    item1.GroupIdentifier,
-                                    item1.IsAdministrator,
-                                    item1.Email,
-                                    item1.ExternalId,
-                                    item1.MobilePhone,
-                                    item1.ExtensionAttribute4,
+                                    removedUser.UserPrincipalName,
+                                    removedUser.DisplayName,
+                                    removedUser.GivenName,
+                                    removedUser.Surname,
+                                    removedUser.Sid,
+                                    removedUser.GroupIdentifier,
+                                    removedUser.IsAdministrator,
+                                    removedUser.Email,
+                                    removedUser.ExternalId,
+                                    removedUser.MobilePhone,
+                                    removedUser.ExtensionAttribute4,
                                     false,
-                                    item1.OtherMobile,
+                                    removedUser.OtherMobile,
                                     "",
                                     0
                                     );
@@ -2421,9 +2421,9 @@ namespace MibeRen.ADUserMgmt.Service
                     // The same user can therefore appear under several groups.
                     if (deletedAdUserInfo?.Count > 0)
                     {
-                        foreach (var item1 in deletedAdUserInfo)
+                        foreach (var deletedUser in deletedAdUserInfo)
                         {
-                            newUserInfoLites.Add(item1);
+                            newUserInfoLites.Add(deletedUser);
                         }
                     }
 
@@ -2540,14 +2540,14 @@ namespace MibeRen.ADUserMgmt.Service
         /// </summary>
         /// <param name="organizationalUnit"></param>
         /// <param name="usn"></param>
-        /// <param name="UniqueId"></param>
+        /// <param name="uniqueId"></param>
         /// <returns></returns>
-        public EnumComputerResponse GetComputersByOu(string organizationalUnit, long usn, string UniqueId)
+        public EnumComputerResponse GetComputersByOu(string organizationalUnit, long usn, string uniqueId)
         {
             List<WorkStationModel> result = new List<WorkStationModel>();
             EnumComputerResponse response = new EnumComputerResponse();
             // This stays 0, so each response reports the caller's usn.
-            long workStatonAckUsn = 0;
+            long workStationAckUsn = 0;
             string ouAdsPath = GetAdsPath(organizationalUnit, _categoryOrganizationalUnit);
             _logger.Debug("Getting GetComputersByOu from OU: {0}, adsPath1: {1}, USN: {2}", organizationalUnit, ouAdsPath, usn);
             GetComputersByOuLevel(ouAdsPath, result, organizationalUnit);
@@ -2579,17 +2579,17 @@ namespace MibeRen.ADUserMgmt.Service
                         workStation.GroupIdentifier = workStationModel.ADGroups.GroupName;
                         tempComputers.Add(workStation);
                     }
-                    SyncWorkStations result1 = LdapDB.SyncWorkStations(tempComputers);// first update the worksation table
+                    SyncWorkStations syncResult = LdapDB.SyncWorkStations(tempComputers);// first update the worksation table
 
-                    if (result1 != null && result1.NewMachineNames != null)
+                    if (syncResult != null && syncResult.NewMachineNames != null)
                     {
 
-                        foreach (var item in result1.NewMachineNames)//then find out the matching records
+                        foreach (var item in syncResult.NewMachineNames)//then find out the matching records
                         {
                             computers.Add(workStationModel.aDComputerInfos.FirstOrDefault(e => e.Name == item.MachineName));
                         }
 
-                        foreach (var item in result1.RemovedMachineNames)
+                        foreach (var item in syncResult.RemovedMachineNames)
                         {
                             removedComputers.Add(item.ExternalId);
                         }
@@ -2599,13 +2599,13 @@ namespace MibeRen.ADUserMgmt.Service
                         Code = 1,
                         Status = "Success",
                         Computers = computers,
-                        Usn = workStatonAckUsn > 0 ? workStatonAckUsn : usn,
+                        Usn = workStationAckUsn > 0 ? workStationAckUsn : usn,
                         RemovedComputers = removedComputers,
                         DisabledWorkStation = prevComputers,
                         ADGroups = workStationModel.ADGroups
                     };
 
-                    GenericRequest genericRequest = new GenericRequest(0, false, UniqueId);
+                    GenericRequest genericRequest = new GenericRequest(0, false, uniqueId);
                     _logger.Info("Getting GetComputersByOuLevel Result {0} from OU: {1}", JsonSerializer.Serialize(response), workStationModel.ADGroups.GroupName);
 
                     // Records for removed machines are deleted from the store before the batch is
@@ -2626,7 +2626,7 @@ namespace MibeRen.ADUserMgmt.Service
                 Code = 1,
                 Status = "Success",
                 Computers = new List<ADComputerInfo>(),
-                Usn = workStatonAckUsn > 0 ? workStatonAckUsn : usn,
+                Usn = workStationAckUsn > 0 ? workStationAckUsn : usn,
                 RemovedComputers = new List<string>(),
                 DisabledWorkStation = new List<WorkStation>(),
                 ADGroups = new ADGroup()
@@ -2727,31 +2727,31 @@ namespace MibeRen.ADUserMgmt.Service
                             }
 
                             ouResult = new WorkStationModel();
-                            string checkGroup = groupResult.Properties["name"][0].ToString();
-                            ouResult.ADGroups = new ADGroup(groupResult.Properties["name"][0].ToString(), 
+                            string groupName = groupResult.Properties["name"][0].ToString();
+                            ouResult.ADGroups = new ADGroup(groupName, 
                                                             GetField(groupResult.Properties["objectguid"], GetGuid), 
                                                             true, 
                                                             parentOu,
                                                             0);
-                            GetComputersByGroup(result, ouResult, checkGroup);
+                            GetComputersByGroup(result, ouResult, groupName);
                         }
                     }
 
 
                     // Get sub-OUs and repeat the process recursively
-                    using (var searcher1 = new DirectorySearcher(ouEntry))
+                    using (var searcherOus = new DirectorySearcher(ouEntry))
                     {
-                        searcher1.Filter = "(objectClass=organizationalUnit)";
-                        searcher1.SearchScope = SearchScope.OneLevel;
-                        searcher1.ReferralChasing = ReferralChasingOption.None;
-                        using var ouResults = searcher1.FindAll();
-                        foreach (var subEntry1 in ouResults)
+                        searcherOus.Filter = "(objectClass=organizationalUnit)";
+                        searcherOus.SearchScope = SearchScope.OneLevel;
+                        searcherOus.ReferralChasing = ReferralChasingOption.None;
+                        using var ouResults = searcherOus.FindAll();
+                        foreach (SearchResult childOu in ouResults)
                         {
                             // Recursion passes the top parentOu unchanged, so OUs at every depth
                             // report the same parent.
-                            var dfg = ((SearchResult)subEntry1).Properties["adspath"][0].ToString();
-                            _logger.Info("Getting GetComputersByGroup from childOuPath: {0} ", dfg);
-                            GetComputersByOuLevel(dfg, result, parentOu);
+                            var childOuPath = childOu.Properties["adspath"][0].ToString();
+                            _logger.Info("Getting GetComputersByGroup from childOuPath: {0} ", childOuPath);
+                            GetComputersByOuLevel(childOuPath, result, parentOu);
                         }
                     }
                 }

@@ -25,13 +25,13 @@ namespace MibeRen.ADUserMgmt.Service
         /// </summary>
         public Task Start()
         {
-            string hubUrl = LdapDB.GetConfig(Enums.ConfigVaules.ServerUrl).TrimEnd('/') + "/adAgentHub";
+            string hubUrl = LdapDB.GetConfig(Enums.ConfigValues.ServerUrl).TrimEnd('/') + "/adAgentHub";
             _connection = new HubConnectionBuilder()
                 .WithUrl(hubUrl, options =>
                 {
-                    options.Headers["ApplicationId"] = LdapDB.GetConfig(Enums.ConfigVaules.ApplicationId);
-                    options.Headers["ApplicationKey"] = LdapDB.GetConfig(Enums.ConfigVaules.ApplicationKey);
-                    options.Headers["CompanyHostName"] = LdapDB.GetConfig(Enums.ConfigVaules.HostName);
+                    options.Headers["ApplicationId"] = LdapDB.GetConfig(Enums.ConfigValues.ApplicationId);
+                    options.Headers["ApplicationKey"] = LdapDB.GetConfig(Enums.ConfigValues.ApplicationKey);
+                    options.Headers["CompanyHostName"] = LdapDB.GetConfig(Enums.ConfigValues.HostName);
                 })
                 .WithAutomaticReconnect()
                 .Build();
@@ -105,8 +105,8 @@ namespace MibeRen.ADUserMgmt.Service
         {
             string status = JsonSerializer.Serialize(new
             {
-                ldapSignalStatus = LdapDB.GetConfig(Enums.ConfigVaules.IsDisableService) == "1" ? 0 : 1,
-                isDebugEnabled = LdapDB.GetConfig(Enums.ConfigVaules.IsDebugEnabled) == "1" ? 1 : 0,
+                ldapSignalStatus = LdapDB.GetConfig(Enums.ConfigValues.IsDisableService) == "1" ? 0 : 1,
+                isDebugEnabled = LdapDB.GetConfig(Enums.ConfigValues.IsDebugEnabled) == "1" ? 1 : 0,
                 systemName = Environment.MachineName
             });
             await _common.APIRequest(HttpMethod.Post, status, "SaveLdapDirectory").ConfigureAwait(false);

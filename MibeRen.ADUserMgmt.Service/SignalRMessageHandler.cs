@@ -969,7 +969,7 @@ namespace MibeRen.ADUserMgmt.Service
             return Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? string.Empty;
         }
 
-        private static string ResetPassword(string strRegistrationInfo)
+        private static string ResetPassword(string strResetPasswordRequest)
         {
             ResetPasswordResponse output;
             // mask the password before logging
@@ -977,12 +977,12 @@ namespace MibeRen.ADUserMgmt.Service
             // The regex only masks the exact form "NewPassword":"..." with no whitespace around
             // the colon; the masked copy is used for every log line while the original string is
             // the one deserialised.
-            string strInfo = System.Text.RegularExpressions.Regex.Replace(strRegistrationInfo, pattern, "\"NewPassword\":\"****\"");
+            string strInfo = System.Text.RegularExpressions.Regex.Replace(strResetPasswordRequest, pattern, "\"NewPassword\":\"****\"");
 
             try
             {
                 logger.Debug("ResetPassword request:{0}", strInfo);
-                ResetPasswordRequest request = JsonSerializer.Deserialize<ResetPasswordRequest>(strRegistrationInfo);
+                ResetPasswordRequest request = JsonSerializer.Deserialize<ResetPasswordRequest>(strResetPasswordRequest);
                 logger.Trace("UniqueId {0} Getting ResetPassword Started..", request.UniqueId);
                 // When the hub sends no UniqueId a fresh GUID is used, so log entries for this
                 // call still share one correlation value.
@@ -1011,14 +1011,13 @@ namespace MibeRen.ADUserMgmt.Service
 
         private static string ChangePassword(string strChangePasswordRequest)
         {
-            string userName = "";
+            string uniqueId = "";
             ChangePasswordResponse output;
             try
             {
                 ChangePasswordRequest request = JsonSerializer.Deserialize<ChangePasswordRequest>(strChangePasswordRequest);
                 logger.Trace("UniqueId {0} Getting ChangePassword Started..", request.UniqueId);
-                string uniqueId = !string.IsNullOrEmpty(request.UniqueId) ? request.UniqueId : Guid.NewGuid().ToString();
-                userName = uniqueId;
+                uniqueId = !string.IsNullOrEmpty(request.UniqueId) ? request.UniqueId : Guid.NewGuid().ToString();
                 NLog.ScopeContext.PushProperty("UniqueId", uniqueId);
                 // The enabled and locked checks run before the change, so a disabled or locked
                 // account is reported with its own message instead of the generic LDAP error.
@@ -1050,9 +1049,9 @@ namespace MibeRen.ADUserMgmt.Service
                 // On an exception the full exception text, including the stack trace, is returned
                 // to the hub as the status.
                 output = new ChangePasswordResponse(0, ex.ToString());
-                logger.Error(ex, "exception UniqueId {0} Getting ChangePassword", userName);
+                logger.Error(ex, "exception UniqueId {0} Getting ChangePassword", uniqueId);
             }
-            logger.Debug("UniqueId {0} Getting ChangePassword response {1}", userName, JsonSerializer.Serialize(output));
+            logger.Debug("UniqueId {0} Getting ChangePassword response {1}", uniqueId, JsonSerializer.Serialize(output));
             return JsonSerializer.Serialize(output);
         }
 
@@ -1298,32 +1297,32 @@ namespace MibeRen.ADUserMgmt.Service
             
             // Each OU path is filtered with a case-insensitive substring match; Group takes
             // priority over OrganisationUnit, and when both are empty every OU is returned.
-            List<string> lstGroups = LdapClient.GetOUs(message.Usn);
-            List<string> groups = new List<string>();
-            foreach (string ou in lstGroups)
+            List<string> lstOus = LdapClient.GetOUs(message.Usn);
+            List<string> ous = new List<string>();
+            foreach (string ou in lstOus)
             {
                 if (!string.IsNullOrEmpty(message.Group))
                 {
                     if (ou.ToLower().Contains(message.Group.ToLower()))
                     {
-                        groups.Add(ou);
+                        ous.Add(ou);
                     }
                 }
                 else if (!string.IsNullOrEmpty(message.OrganisationUnit))
                 {
                     if (ou.ToLower().Contains(message.OrganisationUnit.ToLower()))
                     {
-                        groups.Add(ou);
+                        ous.Add(ou);
                     }
                 }
                 else
                 {
-                    groups.Add(ou);
+                    ous.Add(ou);
                 }
             }
             long usn = LdapClient.GetHighestCommittedUSN();
             // Groups is always null in this response; only the OU paths are sent.
-            return JsonSerializer.Serialize(new GetOUsResponse(1, "Success", groups, usn, null));
+            return JsonSerializer.Serialize(new GetOUsResponse(1, "Success", ous, usn, null));
         }
 
         static string GetGroupsByOU(string request)
@@ -1405,9 +1404,9 @@ namespace MibeRen.ADUserMgmt.Service
         {
             GetOUsRequest message = JsonSerializer.Deserialize<GetOUsRequest>(request);
             
-            List<string> groups = LdapClient.GetDeletedOus(message.Usn);
+            List<string> ous = LdapClient.GetDeletedOus(message.Usn);
             long usn = LdapClient.GetHighestCommittedUSN();
-            return JsonSerializer.Serialize(new GetOUsResponse(1, "Success", groups, usn, null));
+            return JsonSerializer.Serialize(new GetOUsResponse(1, "Success", ous, usn, null));
         }
         static string GetDeletedGroups(string request)
         {
@@ -1423,20 +1422,20 @@ namespace MibeRen.ADUserMgmt.Service
             
             List<ContainerInfo> lstContainers = LdapClient.GetContainers(message.Usn);
             List<ContainerInfo> containers = new List<ContainerInfo>();
-            foreach (ContainerInfo ou in lstContainers)
+            foreach (ContainerInfo container in lstContainers)
             {
                 // Only the Group field filters containers here, by case-insensitive substring of
                 // the container Name; OrganisationUnit is ignored.
                 if (!string.IsNullOrEmpty(message.Group))
                 {
-                    if (ou.Name.ToLower().Contains(message.Group.ToLower()))
+                    if (container.Name.ToLower().Contains(message.Group.ToLower()))
                     {
-                        containers.Add(ou);
+                        containers.Add(container);
                     }
                 }
                 else
                 {
-                    containers.Add(ou);
+                    containers.Add(container);
                 }
             }
             long usn = LdapClient.GetHighestCommittedUSN();
@@ -1536,14 +1535,14 @@ namespace MibeRen.ADUserMgmt.Service
             ResetPasswordResponse output;
             try
             {
-                DeleteGroupSQlRequest createRequest = JsonSerializer.Deserialize<DeleteGroupSQlRequest>(request);
+                DeleteGroupSQlRequest deleteRequest = JsonSerializer.Deserialize<DeleteGroupSQlRequest>(request);
 
-                logger.Trace("UniqueId {0} DeletedGroupUserComputers Started..", createRequest.UniqueId);
-                logger.Debug("UniqueId {0} DeletedGroupUserComputers from request: {1}", createRequest.UniqueId, request);
-                string uniqueIdtemp = !string.IsNullOrEmpty(createRequest.UniqueId) ? createRequest.UniqueId : Guid.NewGuid().ToString();
+                logger.Trace("UniqueId {0} DeletedGroupUserComputers Started..", deleteRequest.UniqueId);
+                logger.Debug("UniqueId {0} DeletedGroupUserComputers from request: {1}", deleteRequest.UniqueId, request);
+                string uniqueIdtemp = !string.IsNullOrEmpty(deleteRequest.UniqueId) ? deleteRequest.UniqueId : Guid.NewGuid().ToString();
                 NLog.ScopeContext.PushProperty("UniqueId", uniqueIdtemp);
-                uniqueId = createRequest.UniqueId;
-                if (new LdapDB().DeletedGroupUserComputers(createRequest))
+                uniqueId = deleteRequest.UniqueId;
+                if (new LdapDB().DeletedGroupUserComputers(deleteRequest))
                 {
                     output = new ResetPasswordResponse(1, "Deleted successfully");
                 }
@@ -1600,11 +1599,11 @@ namespace MibeRen.ADUserMgmt.Service
                     // any other value stores nothing and returns Code 0.
                     if (enableDisableAgentRequest.ActionType == (int)Enums.ActionType.DisableService) //For Enable
                     {
-                        configName = Enums.ConfigVaules.IsDisableService;
+                        configName = Enums.ConfigValues.IsDisableService;
                     }
                     else if (enableDisableAgentRequest.ActionType == (int)Enums.ActionType.DebugEnabled)//For Debug
                     {
-                        configName = Enums.ConfigVaules.IsDebugEnabled;
+                        configName = Enums.ConfigValues.IsDebugEnabled;
                     }
                     else
                     {

@@ -36,7 +36,7 @@ namespace MibeRen.ADUserMgmt.Tests
             Assert.Empty(second.GetProperty("Computers").EnumerateArray());
             Assert.Equal(new[] { ws02 }, second.GetProperty("RemovedComputers").EnumerateArray().Select(e => e.GetString()));
             Assert.Empty(Run(ADUserMgmtCommands.GetComputers, EngineeringComputers).GetProperty("RemovedComputers").EnumerateArray());
-            Assert.Equal(1023, LdapDB.GetMaxUSN(Flags.DeleteWorkStaionMaxUSN));
+            Assert.Equal(1023, LdapDB.GetMaxUSN(Flags.DeleteWorkStationMaxUSN));
         }
 
         [Fact]
