@@ -179,12 +179,10 @@ namespace MibeRen.AD.Agent.Config
                 saveLdapDirRequest.LdapSignalStatus = ldapSignalStatus;
                 saveLdapDirRequest.Version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 saveLdapDirRequest.isDebugEnabled = isDebugEnabled;
-                //==== MFA Agent Installer Changes (2FA-38) Starts Here ================
                 saveLdapDirRequest.DirectoryName = Environment.UserDomainName;
                 // DirectoryName and BaseDN both carry the running user's domain name, not a
                 // distinguished name.
                 saveLdapDirRequest.BaseDN = Environment.UserDomainName;
-                //========= MFA Agent Installer Changes (2FA-38) Ends Here =============
 
                 var jsonOptions = new JsonSerializerOptions
                 {

@@ -71,15 +71,10 @@ namespace MibeRen.ADUserMgmt.Service
 
             try
             {
-                /// <summary>
-                /// Processes new computers in batches.
-                /// - If the count of new computers exceeds the batch size, the data is split into smaller lists.
-                /// - Each batch is logged and sent via the provided batch logic.
-                /// - If the count is below the batch size, the data is processed in one go.
-                /// </summary>
-                /// <param name="result.Computers">List of new computers.</param>
-                /// <param name="batchSize">The maximum size of a batch.</param>
-
+                // Processes new computers in batches.
+                // - If the count of new computers exceeds the batch size, the data is split into smaller lists.
+                // - Each batch is logged and sent via the provided batch logic.
+                // - If the count is below the batch size, the data is processed in one go.
                 if (result.Computers.Count > batchSize)
                 {
                     _logger.Info("WorkStationBatchProcess WorkStations count :{0}, BatchSize :{1}", result.Computers.Count.ToString(), batchSize.ToString());
@@ -125,15 +120,10 @@ namespace MibeRen.ADUserMgmt.Service
                     }
                 }
 
-                /// <summary>
-                /// Processes removed computers in batches.
-                /// - If the count of removed computers exceeds the batch size, the data is split into smaller lists.
-                /// - Each batch is logged and sent via the provided batch logic.
-                /// - If the count is below the batch size, the data is processed in one go.
-                /// </summary>
-                /// <param name="result.RemovedComputers">List of removed computers.</param>
-                /// <param name="batchSize">The maximum size of a batch.</param>
-
+                // Processes removed computers in batches.
+                // - If the count of removed computers exceeds the batch size, the data is split into smaller lists.
+                // - Each batch is logged and sent via the provided batch logic.
+                // - If the count is below the batch size, the data is processed in one go.
                 if (result.RemovedComputers.Count > batchSize)
                 {
                     // The other branches log the batch size here, but this message says there is
@@ -177,15 +167,10 @@ namespace MibeRen.ADUserMgmt.Service
                     }
                 }
 
-                /// <summary>
-                /// Processes disabled computers in batches.
-                /// - If the count of disabled computers exceeds the batch size, the data is split into smaller lists.
-                /// - Each batch is logged and sent via the provided batch logic.
-                /// - If the count is below the batch size, the data is processed in one go.
-                /// </summary>
-                /// <param name="result.DisabledWorkStation">List of disabled computers.</param>
-                /// <param name="batchSize">The maximum size of a batch.</param>
-
+                // Processes disabled computers in batches.
+                // - If the count of disabled computers exceeds the batch size, the data is split into smaller lists.
+                // - Each batch is logged and sent via the provided batch logic.
+                // - If the count is below the batch size, the data is processed in one go.
                 if (result.DisabledWorkStation.Count > batchSize)
                 {
                     _logger.Info("WorkStationBatchProcess Disabled WorkStations count :{0}, BatchSize :{1}", result.DisabledWorkStation.Count.ToString(), batchSize.ToString());

@@ -77,7 +77,7 @@ namespace MibeRen.ADUserMgmt.Service
             /// <summary>
             /// ResetPassword is pinned to 12, so value 11 is skipped; every member after it is
             /// numbered from 12 upward (SetPasswordExpiry 13, UnlockAccount 14, and so on to
-            /// UpdateSyncStatus 30), and the hub sends these integers, so reordering or inserting
+            /// UpdateSyncStatus 31), and the hub sends these integers, so reordering or inserting
             /// members changes the wire protocol.
             /// </summary>
             ResetPassword = 12,
