@@ -90,9 +90,9 @@ namespace MibeRen.AD.Agent.Config
             int index = upn.IndexOf("@");
             string domain = upn.Substring(index + 1);
             userPrincipalName = string.Empty;
-            using (PrincipalContext pcExt = new PrincipalContext(ContextType.Domain))
+            using (PrincipalContext context = new PrincipalContext(ContextType.Domain))
             {
-                using (UserPrincipal userPrincipal = new UserPrincipal(pcExt))
+                using (UserPrincipal userPrincipal = new UserPrincipal(context))
                 {
                     userPrincipal.SamAccountName = userName;
                     userPrincipal.EmailAddress = userName + "@" + domain;
@@ -118,10 +118,10 @@ namespace MibeRen.AD.Agent.Config
             logger.Debug("Added to local admins group");
             if (result)
             {
-                using (PrincipalContext pc = new PrincipalContext(ContextType.Domain))
+                using (PrincipalContext context = new PrincipalContext(ContextType.Domain))
                 {
                     // Logon rights are granted only when the new user resolves in the domain.
-                    if (UserPrincipal.FindByIdentity(pc, IdentityType.SamAccountName, userName) != null)
+                    if (UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, userName) != null)
                     {
                         logger.Debug("User found");
                         //Set logon as a service policy

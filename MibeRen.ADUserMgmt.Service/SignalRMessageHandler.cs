@@ -977,11 +977,11 @@ namespace MibeRen.ADUserMgmt.Service
             // The regex only masks the exact form "NewPassword":"..." with no whitespace around
             // the colon; the masked copy is used for every log line while the original string is
             // the one deserialised.
-            string strInfo = System.Text.RegularExpressions.Regex.Replace(strResetPasswordRequest, pattern, "\"NewPassword\":\"****\"");
+            string maskedRequest = System.Text.RegularExpressions.Regex.Replace(strResetPasswordRequest, pattern, "\"NewPassword\":\"****\"");
 
             try
             {
-                logger.Debug("ResetPassword request:{0}", strInfo);
+                logger.Debug("ResetPassword request:{0}", maskedRequest);
                 ResetPasswordRequest request = JsonSerializer.Deserialize<ResetPasswordRequest>(strResetPasswordRequest);
                 logger.Trace("UniqueId {0} Getting ResetPassword Started..", request.UniqueId);
                 // When the hub sends no UniqueId a fresh GUID is used, so log entries for this
@@ -1002,7 +1002,7 @@ namespace MibeRen.ADUserMgmt.Service
             catch (Exception ex)
             {
                 output = new ResetPasswordResponse(0, "Failed to reset password");
-                logger.Error(ex, "Exception Getting ResetPassword Request {0}", strInfo);
+                logger.Error(ex, "Exception Getting ResetPassword Request {0}", maskedRequest);
                
             }
 
@@ -1597,11 +1597,11 @@ namespace MibeRen.ADUserMgmt.Service
                     string configName = string.Empty;
                     // ActionType 1 stores the IsDisableService flag and 2 stores IsDebugEnabled;
                     // any other value stores nothing and returns Code 0.
-                    if (enableDisableAgentRequest.ActionType == (int)Enums.ActionType.DisableService) //For Enable
+                    if (enableDisableAgentRequest.ActionType == (int)Enums.ActionType.DisableService)
                     {
                         configName = Enums.ConfigValues.IsDisableService;
                     }
-                    else if (enableDisableAgentRequest.ActionType == (int)Enums.ActionType.DebugEnabled)//For Debug
+                    else if (enableDisableAgentRequest.ActionType == (int)Enums.ActionType.DebugEnabled)
                     {
                         configName = Enums.ConfigValues.IsDebugEnabled;
                     }
