@@ -2705,10 +2705,11 @@ namespace MibeRen.ADUserMgmt.Service
                         using var groupResults = searcherGroups.FindAll();
                         foreach (SearchResult groupResult in groupResults)
                         {
+                            string groupName = groupResult.Properties["name"][0].ToString();
                             NestedGroupsInfo nestedGroupsInfo = new NestedGroupsInfo();
                             // A new visited set is made per group. GetNestedGroups adds the child
                             // groups at every depth.
-                            GetNestedGroups(groupResult.Properties["name"][0].ToString(), new HashSet<string>(), nestedGroupsInfo);
+                            GetNestedGroups(groupName, new HashSet<string>(), nestedGroupsInfo);
 
                             if (nestedGroupsInfo.NestedGroups.Count > 0)
                             {
@@ -2727,7 +2728,6 @@ namespace MibeRen.ADUserMgmt.Service
                             }
 
                             ouResult = new WorkStationModel();
-                            string groupName = groupResult.Properties["name"][0].ToString();
                             ouResult.ADGroups = new ADGroup(groupName, 
                                                             GetField(groupResult.Properties["objectguid"], GetGuid), 
                                                             true, 
